@@ -1591,6 +1591,30 @@ namespace FlatPlayer
         public static bool IsPlayer(Collider c) =>
             c != null && Rig != null && c.transform.IsChildOf(Rig.transform);
 
+        /// <summary>True for anything under a player rig that is not ours (another player in a lobby).</summary>
+        public static bool OtherPlayer(GameObject go)
+        {
+            var rig = go != null ? go.GetComponentInParent<RigManager>() : null;
+            return rig != null && rig != Rig;
+        }
+
+        /// <summary>Logs what lies within 3 m of the player: collider, body, mass, grips and joints.</summary>
+        static void DumpNearby()
+        {
+            var pel = Rig?.physicsRig?.m_pelvis;
+            if (pel == null) return;
+            var cols = Physics.OverlapSphere(pel.position, 3f, ~0, QueryTriggerInteraction.Collide);
+            Log.Msg($"[FlatPlayer] nearby: {cols.Length} colliders within 3 m");
+            foreach (var c in cols)
+            {
+                if (c == null || IsPlayer(c)) continue;
+                var rb = c.attachedRigidbody;
+                int grips = rb != null ? rb.GetComponentsInChildren<Grip>(true).Length : 0;
+                int joints = rb != null ? rb.GetComponents<Joint>().Length : 0;
+                Log.Msg($"[FlatPlayer]   {c.name} {(c.transform.position - pel.position).magnitude:0.0}m trig {c.isTrigger} rb {(rb == null ? "-" : $"{rb.name} {rb.mass:0.#}kg{(rb.isKinematic ? " KIN" : "")}")} grips {grips} joints {joints}");
+            }
+        }
+
         /// <summary>
         /// Smoothstep, clamped: 0.25 gives 0.156, 0.5 gives 0.5.
         /// </summary>

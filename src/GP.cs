@@ -129,3 +129,10 @@ public static class GP
     public static bool RawHeld(ushort b) => (_rawNow & b) != 0;
     public static bool RawPressed(ushort b) => (_rawNow & b) != 0 && (_rawPrev & b) == 0;
 }
+
+/// Pad buttons by name, as the Goku controls read them raw.
+public static class GamepadButton
+{
+    public const ushort LeftThumb = GP.LS, RightThumb = GP.RS, A = GP.A, B = GP.B, X = GP.X, Y = GP.Y;
+    public const ushort LeftShoulder = GP.LB, RightShoulder = GP.RB, DPadRight = GP.Right, DPadDown = GP.Down;
+}

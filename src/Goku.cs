@@ -3,6 +3,9 @@ using UnityEngine;
 
 namespace FlatPlayer;
 
+/// The Goku preset's forms, in the order NextForm walks them.
+public enum Form { Base, SuperSaiyan, UltraInstinct }
+
 /// Player attack moves, goku-style.
 ///   RB   punch (three hits, then a heavier one)
 ///   RT   kamehameha, hold and charge, let go to fire

@@ -245,6 +245,9 @@ public static partial class Cameras
         Main.nearClipPlane = 0.05f;
     }
 
+    static void OwnHead() { }
+    static void ShowHead(bool show) { }
+
     static void Restore()
     {
         // Puts every recorded head renderer back to its saved state; destroyed ones are skipped.

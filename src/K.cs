@@ -142,8 +142,8 @@ namespace FlatPlayer
         /// Letter keys use the uppercase character codes. Lowercase 'e' (0x65) is the numpad 5
         /// code.
         /// </summary>
-        public static bool RawHeld(char c) { return RawHeld(char.ToUpperInvariant(c)); }
-        public static bool RawDown(char c) { return RawDown(char.ToUpperInvariant(c)); }
+        public static bool RawHeld(char c) { return RawHeld((int)char.ToUpperInvariant(c)); }
+        public static bool RawDown(char c) { return RawDown((int)char.ToUpperInvariant(c)); }
 
         public static bool Held(int vk) { return !Blocked(vk) && _now[vk & 255]; }
         /// <summary>True only on the frame the key goes down.</summary>
@@ -151,8 +151,8 @@ namespace FlatPlayer
         /// <summary>True only on the frame the key comes up.</summary>
         public static bool Released(int vk) { return !_now[vk & 255] && _prev[vk & 255]; }
 
-        public static bool Held(char c) { return Held(char.ToUpperInvariant(c)); }
-        public static bool Down(char c) { return Down(char.ToUpperInvariant(c)); }
+        public static bool Held(char c) { return Held((int)char.ToUpperInvariant(c)); }
+        public static bool Down(char c) { return Down((int)char.ToUpperInvariant(c)); }
 
         /// <summary>Left mouse button held, or tapped between two frames.</summary>
         public static bool Lmb { get { return Held(LMB) || (!Blocked(LMB) && _tap[LMB]); } }

@@ -5,7 +5,20 @@ using Il2CppSLZ.VRMK;
 using MelonLoader;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(FlatPlayer.FlatMod), "FlatPlayer", "1.0.0", "guardpost")]
+[assembly: MelonGame(null, "BONELAB")]
+
 namespace FlatPlayer;
+
+/// <summary>Debug tools (F4-F11, flight without the preset, diagnostics) exist only in a Debug build.</summary>
+public static class Build
+{
+#if DEBUG
+    public const bool DebugTools = true;
+#else
+    public const bool DebugTools = false;
+#endif
+}
 
 /// <summary>
 /// Every entry is null until Init runs, so reading any of them earlier throws. FlatMod calls Init
