@@ -245,8 +245,64 @@ public static partial class Cameras
         Main.nearClipPlane = 0.05f;
     }
 
-    static void OwnHead() { }
-    static void ShowHead(bool show) { }
+    /// <summary>
+    /// Once per avatar: records its head renderers (meshes skinned to the head bone or under it) and
+    /// builds the stand-in head bone; each render keeps that bone on the head.
+    /// </summary>
+    static void OwnHead()
+    {
+        var av = Flat.Rig?.avatar;
+        if (av == null)
+            return;
+        if (av.Pointer != _headAvatar)
+        {
+            // A new avatar: the old one's head goes back as it was before this one is recorded.
+            Restore();
+            _head.Clear();
+            _ownHead.Clear();
+            _headAvatar = av.Pointer;
+            _headFor = av;
+            _headShown = true;
+            Animator anim = av.GetComponent<Animator>();
+            _headBone = anim != null ? anim.GetBoneTransform(HumanBodyBones.Head) : null;
+            if (_headBone == null)
+                return;
+            foreach (Renderer r in av.GetComponentsInChildren<Renderer>(true))
+            {
+                var smr = r as SkinnedMeshRenderer;
+                bool skinned = smr != null && (smr.rootBone != null && smr.rootBone.IsChildOf(_headBone)
+                    || Array.Exists(smr.bones, b => b != null && b.Pointer == _headBone.Pointer));
+                if (!skinned && !r.transform.IsChildOf(_headBone))
+                    continue;
+                _head.Add((r, r.enabled, r.gameObject.layer, r.shadowCastingMode, r.forceRenderingOff));
+                if (skinned)
+                    _ownHead.Add(r);
+            }
+            MakeProxy(av);
+            _ownHeadAvatar = av.Pointer;
+            Log.Msg($"[FlatPlayer] own head: {_head.Count} head renderers on {av.name}");
+        }
+        UpdateProxy();
+    }
+
+    /// <summary>
+    /// Hidden, the head leaves the monitor camera's view while its shadow stays; shown, every recorded
+    /// renderer is put back. Each switch happens once until it changes.
+    /// </summary>
+    static void ShowHead(bool show)
+    {
+        if (show == _headShown)
+            return;
+        _headShown = show;
+        if (show)
+        {
+            Restore();
+            return;
+        }
+        foreach (var (r, _, _, _, _) in _head)
+            if (r != null)
+                r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.ShadowsOnly;
+    }
 
     static void Restore()
     {

@@ -177,7 +177,7 @@ namespace UnityEngine
 
         /// <summary>
         /// One plain step for every free body: gravity, velocity, and a stop on the first solid surface
-        /// below that is not part of the same object and not ignored against it.
+        /// below that is not part of the same object (its own root) and not ignored against it.
         /// </summary>
         public static void Simulate(float dt)
         {
@@ -192,13 +192,15 @@ namespace UnityEngine
                     float bottom = cols.Min(c => c.bounds.min.y);
                     foreach (var s in All(QueryTriggerInteraction.Ignore))
                     {
-                        if (s.transform.IsChildOf(rb.transform) || cols.Any(c => GetIgnoreCollision(c, s))) continue;
+                        if (s.transform.root == rb.transform.root || cols.Any(c => GetIgnoreCollision(c, s))) continue;
                         var sb = s.bounds; var me = cols[0].bounds; foreach (var c in cols) { me.Encapsulate(c.bounds.min); me.Encapsulate(c.bounds.max); }
                         if (me.max.x < sb.min.x || me.min.x > sb.max.x || me.max.z < sb.min.z || me.min.z > sb.max.z) continue;
                         if (bottom >= sb.max.y - 0.05f && bottom + step.y < sb.max.y)
                         {
                             step.y = sb.max.y - bottom;
-                            rb.velocity = new Vector3(rb.velocity.x * 0.9f, 0, rb.velocity.z * 0.9f);
+                            // Friction: resting on a surface slows sliding by 3 m/s each second.
+                            var h = Vector3.MoveTowards(new Vector3(rb.velocity.x, 0, rb.velocity.z), Vector3.zero, 3f * dt);
+                            rb.velocity = h;
                         }
                     }
                 }

@@ -131,7 +131,7 @@ public static class Commands
             case "rig":
                 var av = rig.avatar;
                 Out($"rig pos {V(rig.transform.position)} yaw {rig.transform.eulerAngles.y:0.0} crouched {World.Crouched} seated {World.SeatedIn?.name ?? "-"} " +
-                    $"pelvis v {V(World.Pelvis.velocity)} health {rig.health.curr_Health:0}/{rig.health.max_Health:0} paused {TimeManager._isPaused} timeScale {Time.timeScale}");
+                    $"pelvis v {V(World.Pelvis.velocity)} cursor hidden {Native.stub_show_count() < 0} health {rig.health.curr_Health:0}/{rig.health.max_Health:0} paused {TimeManager._isPaused} timeScale {Time.timeScale}");
                 Out($"avatar upper {av._strengthUpper:0.00} lower {av._strengthLower:0.00} grip {av._strengthGrip:0.00} speed {av._speed:0.00} calibrations {rig.physicsRig.Calibrations}");
                 break;
             case "devices":

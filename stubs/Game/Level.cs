@@ -87,9 +87,10 @@ public static class Level
         Box(floor, new Vector3(100, 1, 100));
         var table = Make("Table", null, new Vector3(0, 0.45f, 1.3f));
         Box(table, new Vector3(2f, 0.9f, 0.6f));
-        // The wall's top is the ledge, 1.2 m up, its face 2 m to the left.
-        var wall = Make("Wall", null, new Vector3(-2.5f, 0.6f, 0f));
-        Box(wall, new Vector3(1f, 1.2f, 10f));
+        // On the left: a ledge 1.2 m up whose face is 2 m away, and a tall wall behind it.
+        var wall = Make("Ledge", null, new Vector3(-2.25f, 0.6f, 0f));
+        Box(wall, new Vector3(0.5f, 1.2f, 10f));
+        Box(Make("Wall", null, new Vector3(-3f, 1.5f, 0f)), new Vector3(1f, 3f, 10f));
         var pedestal = Make("Pedestal", null, new Vector3(0, 0.45f, 8f));
         Box(pedestal, new Vector3(0.5f, 0.9f, 0.5f));
 

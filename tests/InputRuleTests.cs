@@ -1,0 +1,114 @@
+using FlatPlayer;
+using Game;
+using Il2CppSLZ.Marrow;
+using UnityEngine;
+using Xunit;
+
+namespace Tests;
+
+/// <summary>The input rules the jobs rest on, run against the mod's own K, GP and Pad in this process.</summary>
+public class InputRuleTests
+{
+    static InputRuleTests()
+    {
+        Native.Map(typeof(K).Assembly);
+        Prefs.Init();
+    }
+
+    static void Frame(float dt = 1f / 60f, bool lockMouse = false)
+    {
+        Time.Step(dt);
+        K.Poll(lockMouse);
+        GP.Poll(K.Focused);
+    }
+
+    [Fact]
+    public void K_DownOnlyOnTheFirstFrame_TapsNeedASlowFrame_OverrideWithholds_FocusCounts()
+    {
+        Native.stub_focus(1);
+        Frame();
+        Native.stub_key('Q', 1);
+        Frame();
+        Assert.True(K.Down('q') && K.Held('Q'));
+        Frame();
+        Assert.False(K.Down('Q'));
+        Assert.True(K.Held('Q'));
+        Native.stub_key('Q', 0);
+        Frame();
+        Assert.True(K.Released('Q'));
+
+        // Down and up between two frames: a tap only when the frame was slow.
+        Frame(); Frame(0.6f);
+        Native.stub_key('J', 1); Native.stub_key('J', 0);
+        Frame();
+        Assert.False(K.Down('J'));
+        Native.stub_key('J', 1); Native.stub_key('J', 0);
+        Frame(0.05f);
+        Assert.True(K.Down('J'));
+
+        // Override withholds the keys the game acts on, but not from the raw reads.
+        Native.stub_key('E', 1);
+        K.Override = true;
+        Frame();
+        Assert.False(K.Held('E'));
+        Assert.True(K.RawHeld('E') && K.RawDown('E'));
+        K.Override = false;
+
+        Native.stub_focus(0);
+        Frame();
+        Assert.False(K.RawHeld('E'));
+        Native.stub_key('E', 0);
+        Native.stub_focus(1);
+    }
+
+    [Fact]
+    public void GP_DeadzoneRescales_PressedIsAnEdge_DriveMaskKeepsDPad()
+    {
+        Native.stub_focus(1);
+        Native.stub_pad_plug(1);
+        Native.stub_pad_sticks((int)(0.2f * 32767), 0, 0, (int)(0.62f * 32767));
+        Native.stub_pad_buttons(GP.A | GP.Right);
+        Native.stub_pad_triggers(0, 200);
+        Frame(2.1f);
+        Frame();
+        Assert.True(GP.Connected);
+        Assert.Equal(Vector2.zero, GP.LStick);
+        // (0.62 - 0.20) / 0.80 along the stick.
+        Assert.Equal(0.525f, GP.RStick.y, 2);
+        Frame();
+        Assert.True(GP.Held(GP.A));
+        Assert.False(GP.Pressed(GP.A));
+        Assert.False(GP.RTPressed);
+
+        GP.DriveMask = true;
+        Frame();
+        Assert.False(GP.Held(GP.Right));
+        Assert.Equal(1f, GP.DPad.x);
+        GP.DriveMask = false;
+        Native.stub_pad_buttons(0); Native.stub_pad_sticks(0, 0, 0, 0); Native.stub_pad_triggers(0, 0);
+        Native.stub_pad_plug(-1);
+        Frame();
+        Assert.False(GP.Connected);
+    }
+
+    [Fact]
+    public void Pad_WriteGivesDownAndUpEdgesOnce_BadPosesFallBack()
+    {
+        var pad = new Pad { A = true, Trigger = 0.7f, Pos = new Vector3(1, 2, 3) };
+        var c = new XRController();
+        pad.Write(c);
+        Assert.True(c._AButton_k__BackingField && c._AButtonDown_k__BackingField && c._TriggerButtonDown_k__BackingField);
+        pad.Write(c);
+        Assert.False(c._AButtonDown_k__BackingField);
+        pad.A = false;
+        pad.Write(c);
+        Assert.True(c._AButtonUp_k__BackingField);
+        Assert.Equal(new Vector3(1, 2, 3), c._Position_k__BackingField);
+
+        Pad.WritePose(c, new Vector3(float.NaN, 0, 0), Quaternion.identity);
+        Assert.Equal(new Vector3(0, 1.6f, 0), c._Position_k__BackingField);
+        Pad.WritePose(c, Vector3.one, new Quaternion(0, 0, 0, 2f));
+        Assert.Equal(Quaternion.identity, c._Rotation_k__BackingField);
+        Assert.True(c._IsConnected_k__BackingField);
+    }
+}
