@@ -305,7 +305,7 @@ public static class Slots
     }
 
     // Every non-trigger collider under the rig, inactive ones included.
-    private static System.Collections.Generic.List<Collider> BodyCols(RigManager rig)
+    internal static System.Collections.Generic.List<Collider> BodyCols(RigManager rig)
     {
         var list = new System.Collections.Generic.List<Collider>();
         foreach (var c in rig.GetComponentsInChildren<Collider>(true))

@@ -145,7 +145,7 @@ public static class Commands
             case "hands":
                 var cam = FlatPlayer.Cameras.Main != null ? FlatPlayer.Cameras.Main.transform : World.Ocr.headset;
                 foreach (var h in new[] { rig.physicsRig.leftHand, rig.physicsRig.rightHand })
-                    Out($"{h.name} at {V(cam.InverseTransformPoint(h.transform.position))} from the eye, holds {(h.HasAttachedObject() ? Hands.Root(h.m_CurrentAttachedGO).name : "-")}");
+                    Out($"{h.name} at {V(cam.InverseTransformPoint(h.transform.position))} from the eye, facing {V(cam.InverseTransformDirection(h.transform.forward))}, holds {(h.HasAttachedObject() ? Hands.Root(h.m_CurrentAttachedGO).name : "-")}");
                 foreach (var g in UnityEngine.Object.FindObjectsOfType<Gun>())
                     Out($"gun {g.name} muzzle {V(cam.InverseTransformPoint(g.firePointTransform.position))} along {V(cam.InverseTransformDirection(g.firePointTransform.forward))} from the eye, fired {g.Fired}, rounds {g.rounds} chambered {g.chambered}");
                 break;

@@ -1,5 +1,5 @@
 // The game's hands: hand targets follow the controllers (× the avatar's hand offset), physics hands
-// follow their targets, a closing grip grabs the grip at hand, an open one lets go, snatched and
+// follow their targets, a closed grip grabs the grip at hand, an open one lets go, snatched and
 // pulled items fly to the hand, held items follow it, holstered items sit in their slot, guns fire.
 using System.Collections.Generic;
 using System.Linq;
@@ -31,13 +31,29 @@ public static class Hands
         var rb = root.GetComponent<Rigidbody>();
         if (rb != null) { rb.isKinematic = true; rb.velocity = Vector3.zero; }
         h.m_CurrentAttachedGO = g.gameObject; h.AttachedGrip = g;
+        // The hand holds the item through a joint, which letting go of the grip removes.
+        if (rb != null) h.gameObject.AddComponent<FixedJoint>().connectedBody = rb;
         _held[h] = (root, root.InverseTransformPoint(g.transform.TransformPoint(g.HandOffset)), Quaternion.Inverse(root.rotation) * g.transform.rotation * g.HandRotation);
+        Carry(h);
         MelonLogger.Msg($"[game] {h.name} grabbed {root.name} by {g.name}");
     }
+
+    /// <summary>A held item sits in the hand by its grip.</summary>
+    static void Carry(Hand h)
+    {
+        if (!_held.TryGetValue(h, out var e) || e.root == null) return;
+        var rot = h.transform.rotation * Quaternion.Inverse(e.rel);
+        e.root.rotation = rot;
+        e.root.position = h.transform.position - rot * e.at;
+    }
+
+    static Joint Joint(Hand h, Transform root) =>
+        h.GetComponents<Joint>().FirstOrDefault(j => j.connectedBody != null && j.connectedBody.transform.IsChildOf(root));
 
     static void Release(Hand h)
     {
         var root = _held.TryGetValue(h, out var e) ? e.root : null;
+        if (h.HasAttachedObject() && root != null) Object.DestroyImmediate(Joint(h, root));
         h.DetachObject();
         _held.Remove(h);
         if (root == null) return;
@@ -54,8 +70,9 @@ public static class Hands
         foreach (var (h, c) in new[] { (World.Rig.physicsRig.leftHand, l), (World.Rig.physicsRig.rightHand, r) })
         {
             bool closed = c._Grip_k__BackingField > 0.5f;
-            // The mod detached it itself.
-            if (!h.HasAttachedObject() && _held.ContainsKey(h)) _held.Remove(h);
+            // Detached by a call rather than by the grip, the item stays joined to the hand while a
+            // joint is left between them.
+            if (!h.HasAttachedObject() && _held.TryGetValue(h, out var e) && (e.root == null || Joint(h, e.root) == null)) Release(h);
             if (h.HasAttachedObject() && !closed) { Release(h); continue; }
             if (h.HasAttachedObject() || !closed) continue;
             var slot = World.Rig.inventory.bodySlots.Select(s => s.inventorySlotReceiver).FirstOrDefault(s => s.GrabbedBy == h);
@@ -68,9 +85,8 @@ public static class Hands
                 if (g != null) Attach(h, g);
                 continue;
             }
-            if (!c._GripButtonDown_k__BackingField) continue;
             var near = Object.FindObjectsOfType<Grip>()
-                .Where(g => !g.IsInteractionDisabled && !g.transform.IsChildOf(World.Rig.transform) && !InSlot(Root(g.gameObject)))
+                .Where(g => !g.IsInteractionDisabled && !g.transform.IsChildOf(World.Rig.transform) && !InSlot(Root(g.gameObject)) && Joint(h, Root(g.gameObject)) == null)
                 .OrderBy(g => (g.transform.position - h.transform.position).sqrMagnitude).FirstOrDefault();
             if (near != null && (near.transform.position - h.transform.position).magnitude < 0.15f) Attach(h, near);
         }
@@ -98,12 +114,7 @@ public static class Hands
         {
             h.transform.position = Vector3.MoveTowards(h.transform.position, target.position, 12f * dt);
             h.transform.rotation = Quaternion.RotateTowards(h.transform.rotation, target.rotation, 1440f * dt);
-            if (_held.TryGetValue(h, out var e) && e.root != null)
-            {
-                var rot = h.transform.rotation * Quaternion.Inverse(e.rel);
-                e.root.rotation = rot;
-                e.root.position = h.transform.position - rot * e.at;
-            }
+            Carry(h);
         }
         foreach (var g in Object.FindObjectsOfType<Grip>().Where(g => g.SnatchedBy != null).ToArray()) Fly(g, g.SnatchedBy, () => g.SnatchedBy = null, dt, 8f);
         foreach (var p in Object.FindObjectsOfType<ForcePullGrip>().Where(p => p.PulledBy != null).ToArray())

@@ -89,18 +89,19 @@ public static class Level
         Box(table, new Vector3(2f, 0.9f, 0.6f));
         // On the left: a ledge 1.2 m up whose face is 2 m away, and a tall wall behind it.
         var wall = Make("Ledge", null, new Vector3(-2.25f, 0.6f, 0f));
-        Box(wall, new Vector3(0.5f, 1.2f, 10f));
-        Box(Make("Wall", null, new Vector3(-3f, 1.5f, 0f)), new Vector3(1f, 3f, 10f));
-        var pedestal = Make("Pedestal", null, new Vector3(0, 0.45f, 8f));
+        Box(wall, new Vector3(0.5f, 1.2f, 6f));
+        Box(Make("Wall", null, new Vector3(-3f, 1.5f, 0f)), new Vector3(1f, 3f, 6f));
+        // The force-pull item stands 8 m away, behind and a little to the left.
+        var pedestal = Make("Pedestal", null, new Vector3(-1f, 0.45f, -8f));
         Box(pedestal, new Vector3(0.5f, 0.9f, 0.5f));
 
         MakeGun("Pistol", new Vector3(0.4f, 0.96f, 1.25f), false);
         MakeGun("Rifle", new Vector3(-0.4f, 0.96f, 1.2f), true);
-        var box = Item("Light Box", new Vector3(0.9f, 0.16f, 1.8f), 2f, new Vector3(0.3f, 0.3f, 0.3f));
+        var box = Item("Light Box", new Vector3(1.2f, 0.16f, 0f), 2f, new Vector3(0.3f, 0.3f, 0.3f));
         AddGrip("Handle", box.transform, new Vector3(0, 0.15f, 0));
-        var crate = Item("Heavy Crate", new Vector3(-1.3f, 0.41f, 2.2f), 60f, new Vector3(0.8f, 0.8f, 0.8f));
+        var crate = Item("Heavy Crate", new Vector3(-1.2f, 0.41f, 0f), 60f, new Vector3(0.8f, 0.8f, 0.8f));
         AddGrip("Handle", crate.transform, new Vector3(0, 0.4f, 0));
-        var pull = Item("Pull Target", new Vector3(0, 1.01f, 8f), 1f, new Vector3(0.2f, 0.2f, 0.2f));
+        var pull = Item("Pull Target", new Vector3(-1f, 1.01f, -8f), 1f, new Vector3(0.2f, 0.2f, 0.2f));
         AddGrip("Handle", pull.transform, Vector3.zero);
         pull.AddComponent<ForcePullGrip>();
         MakeNpc(new Vector3(-1f, 0.01f, 6f), Quaternion.Euler(0, 180, 0));
@@ -176,9 +177,8 @@ public static class Level
         var pr = rm.physicsRig = prGo.AddComponent<PhysicsRig>();
         var pel = Make("Pelvis", prGo.transform, new Vector3(0, 0.95f, 0));
         var pb = pel.AddComponent<Rigidbody>(); pb.mass = 30f;
-        Box(pel, new Vector3(0.3f, 1.9f, 0.25f), new Vector3(0, -0.0f, 0)).center = new Vector3(0, 0f, 0);
-        // The body's box reaches the floor: 0.95 m down from the pelvis.
-        pel.GetComponent<BoxCollider>().size = new Vector3(0.3f, 1.9f, 0.25f);
+        // The body's box reaches from the floor, 0.95 m below the pelvis, to the shoulders.
+        Box(pel, new Vector3(0.3f, 1.4f, 0.25f), new Vector3(0, -0.25f, 0));
         pr.m_pelvis = pel.transform;
         var chest = Make("Chest", prGo.transform, new Vector3(0, 1.3f, 0));
         chest.AddComponent<Rigidbody>().isKinematic = true;
