@@ -105,7 +105,7 @@ public static class Level
         AddGrip("Handle", pull.transform, Vector3.zero);
         pull.AddComponent<ForcePullGrip>();
         MakeNpc(new Vector3(-1f, 0.01f, 6f), Quaternion.Euler(0, 180, 0));
-        Kart.Build(new Vector3(4f, 0f, 0f), Quaternion.identity);
+        Kart.Build(new Vector3(2.6f, 0f, 0f), Quaternion.identity);
         BuildMenu();
         BuildRig();
     }

@@ -46,5 +46,6 @@ public class Kart : MonoBehaviour
         // Turning right for a positive wheel angle, faster the faster it goes.
         transform.rotation = Quaternion.Euler(0, Wheel.angle / 90f * 60f * dt * Mathf.Clamp(Speed / 4f, -1f, 1f), 0) * transform.rotation;
         transform.position += transform.forward * Speed * dt;
+        GetComponent<Rigidbody>().velocity = transform.forward * Speed;
     }
 }

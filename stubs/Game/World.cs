@@ -130,6 +130,7 @@ public static class World
 
         if (L._MenuButtonDown_k__BackingField) ToggleMenu();
         Hands.Grip(L, R);
+        SeatCheck();
         if (SeatedIn != null) Seated(R, dt);
         else Locomotion(L, R, dt);
         Hands.Follow(dt);
@@ -137,7 +138,7 @@ public static class World
         Hands.Slots(dt);
         MenuLaser(R);
         Spawns();
-        foreach (var k in UnityEngine.Object.FindObjectsOfType<Kart>()) k.Step(k.Driver.rigManager != null ? LeftDriverThrottle(k) : 0f, dt);
+        foreach (var k in UnityEngine.Object.FindObjectsOfType<Kart>()) k.Step(Throttle(k), dt);
         Physics.Simulate(dt);
         FollowPelvis();
         // The avatar's head turns with the headset.
@@ -147,7 +148,8 @@ public static class World
         Rig.physicsRig.m_chest.position = Ocr.headset.position - Vector3.up * 0.35f;
     }
 
-    static float LeftDriverThrottle(Kart k) => k.Driver.rigManager == Rig ? RightRead._Joystick2DAxis_k__BackingField.y : 0f;
+    // The driver's throttle is the seated player's right stick.
+    static float Throttle(Kart k) => k.Driver.rigManager == Rig ? RightRead._Joystick2DAxis_k__BackingField.y : 0f;
 
     static float _turnCd;
     static void Locomotion(XRController L, XRController R, float dt)
@@ -204,7 +206,7 @@ public static class World
     }
 
     /// <summary>Seats take and let go of the rig as their occupant changes.</summary>
-    public static void SeatCheck()
+    static void SeatCheck()
     {
         if (Rig == null) return;
         var s = UnityEngine.Object.FindObjectsOfType<Seat>().FirstOrDefault(x => x.rigManager == Rig);
