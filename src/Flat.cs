@@ -334,6 +334,7 @@ namespace FlatPlayer
                             Quaternion.Euler(0, _yaw, 0) * Vector3.forward,
                             wasSprint, r_down,
                             r_jump, K.Held(32) || GP.Held(4096));
+                        AntiFling.Update(Rig, dt);
                         // Plant the feet while there is no movement input.
                         bool resist = move.sqrMagnitude < 0.01f && !K.Held(32) &&
                             !GP.Held(4096) && !Goku.Flying && !Movement.Sliding && Movement.SincePush > 1f;

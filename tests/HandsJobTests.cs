@@ -40,8 +40,8 @@ public class HandsJobTests
     [Fact]
     public void LeftHand_EReachesAndGrabs_TwoHandedOnTheRiflesHandguardOnly()
     {
-        // The heavy crate is 1.2 m to the left; its handle 35 degrees below the eye.
-        var o = Run("wait 10;mouse -1125 438;wait 5;key down E;wait 40;show hands");
+        // The heavy crate is behind on the left, its handle 141 degrees round and 24 degrees down.
+        var o = Run("wait 10;mouse -1766 295;wait 90;key down E;wait 40;show hands");
         Assert.Contains("holds Heavy Crate", Line(o, "Hand (left)"));
 
         var two = RunIn(Dir("[FlatPlayer]\nTwoHandedGuns = true\n"),
@@ -58,7 +58,7 @@ public class HandsJobTests
         // The pull target stands 8 m away, 187 degrees round and 4.6 degrees down.
         var o = Run(TakePistol + "key tap G;wait 30;show hands;mouse 2339 58;wait 3;key tap F;wait 60;show hands;" +
                     "key down G;wait 50;key up G;wait 5;show hands");
-        var crate = Run("wait 10;mouse -1125 380;wait 3;key tap F;wait 30;show hands");
+        var crate = Run("wait 10;mouse -1766 295;wait 3;key tap F;wait 30;show hands");
         var right = Lines(o, "Hand (right)");
         Assert.Contains("grabbed Pistol", o);
         Assert.EndsWith("holds -", right[0]);

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Tests;
 
-/// <summary>The input rules the jobs rest on, run against the mod's own K, GP and Pad in this process.</summary>
+/// <summary>Rules the jobs rest on, run against the mod's own classes in this process.</summary>
 public class InputRuleTests
 {
     static InputRuleTests()
@@ -110,5 +110,49 @@ public class InputRuleTests
         Pad.WritePose(c, Vector3.one, new Quaternion(0, 0, 0, 2f));
         Assert.Equal(Quaternion.identity, c._Rotation_k__BackingField);
         Assert.True(c._IsConnected_k__BackingField);
+    }
+
+    static Rigidbody Pelvis(out RigManager rig)
+    {
+        rig = new GameObject("rig").AddComponent<RigManager>();
+        rig.physicsRig = new GameObject("physics").AddComponent<PhysicsRig>();
+        rig.physicsRig.transform.SetParent(rig.transform);
+        var pelvis = new GameObject("pelvis").AddComponent<Rigidbody>();
+        pelvis.transform.SetParent(rig.physicsRig.transform);
+        rig.physicsRig.m_pelvis = pelvis.transform;
+        return pelvis;
+    }
+
+    [Fact]
+    public void Dash_OncePerCooldown_AlongTheMoveOrAhead()
+    {
+        var pelvis = Pelvis(out var rig);
+        Movement.Update(rig, 0.02f, Vector3.right, Vector3.forward, false, false, true, false);
+        Assert.Equal(new Vector3(9, 0, 0), pelvis.velocity);
+        Movement.Update(rig, 0.5f, Vector3.right, Vector3.forward, false, false, true, false);
+        Assert.Equal(new Vector3(9, 0, 0), pelvis.velocity);
+        Movement.Update(rig, 0.6f, Vector3.zero, Vector3.forward, false, false, true, false);
+        Assert.Equal(new Vector3(9, 0, 9), pelvis.velocity);
+    }
+
+    [Fact]
+    public void AntiFling_DampsAJumpWhileGuarded_NotAfterTheGuardOrADeliberatePush()
+    {
+        var pelvis = Pelvis(out var rig);
+        Movement.SincePush = 9f;
+        AntiFling.Update(rig, 0.02f);
+        AntiFling.Guard(0.5f);
+        pelvis.velocity = new Vector3(10, 0, 0);
+        AntiFling.Update(rig, 0.02f);
+        Assert.Equal(Vector3.zero, pelvis.velocity);
+        Movement.SincePush = 0f;
+        pelvis.velocity = new Vector3(10, 0, 0);
+        AntiFling.Update(rig, 0.02f);
+        Assert.Equal(10f, pelvis.velocity.x);
+        Movement.SincePush = 9f;
+        AntiFling.Update(rig, 0.6f);
+        pelvis.velocity = new Vector3(20, 0, 0);
+        AntiFling.Update(rig, 0.02f);
+        Assert.Equal(20f, pelvis.velocity.x);
     }
 }

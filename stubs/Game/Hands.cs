@@ -1,6 +1,7 @@
 // The game's hands: hand targets follow the controllers (× the avatar's hand offset), physics hands
 // follow their targets, a closed grip grabs the grip at hand, an open one lets go, snatched and
-// pulled items fly to the hand, held items follow it, holstered items sit in their slot, guns fire.
+// pulled items fly to the hand, held items follow it, holstered items sit in their slot (and knock
+// the body when drawn), guns fire.
 using System.Collections.Generic;
 using System.Linq;
 using Il2CppSLZ.Marrow;
@@ -82,7 +83,11 @@ public static class Hands
                 var w = slot._slottedWeapon;
                 if (w == null) continue;
                 var g = w.GetComponentInParent<Gun>()?.triggerGrip ?? Root(w.gameObject).GetComponentInChildren<Grip>();
-                if (g != null) Attach(h, g);
+                if (g == null) continue;
+                Attach(h, g);
+                // Pulled out of the holster, the item knocks the body sideways.
+                World.Pelvis.velocity += World.Rig.transform.right * 8f;
+                MelonLogger.Msg("[game] the draw knocked the body");
                 continue;
             }
             var near = Object.FindObjectsOfType<Grip>()

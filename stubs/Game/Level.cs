@@ -87,9 +87,9 @@ public static class Level
         Box(floor, new Vector3(100, 1, 100));
         var table = Make("Table", null, new Vector3(0, 0.45f, 1.3f));
         Box(table, new Vector3(2f, 0.9f, 0.6f));
-        // On the left: a ledge 1.2 m up whose face is 2 m away, and a tall wall behind it.
-        var wall = Make("Ledge", null, new Vector3(-2.25f, 0.6f, 0f));
-        Box(wall, new Vector3(0.5f, 1.2f, 6f));
+        // On the left: a ledge 1.5 m up whose face is 2 m away, and a tall wall behind it.
+        var wall = Make("Ledge", null, new Vector3(-2.25f, 0.75f, 0f));
+        Box(wall, new Vector3(0.5f, 1.5f, 6f));
         Box(Make("Wall", null, new Vector3(-3f, 1.5f, 0f)), new Vector3(1f, 3f, 6f));
         // The force-pull item stands 8 m away, behind and a little to the left.
         var pedestal = Make("Pedestal", null, new Vector3(-1f, 0.45f, -8f));
@@ -99,7 +99,7 @@ public static class Level
         MakeGun("Rifle", new Vector3(-0.4f, 0.96f, 1.2f), true);
         var box = Item("Light Box", new Vector3(1.2f, 0.16f, 0f), 2f, new Vector3(0.3f, 0.3f, 0.3f));
         AddGrip("Handle", box.transform, new Vector3(0, 0.15f, 0));
-        var crate = Item("Heavy Crate", new Vector3(-1.2f, 0.41f, 0f), 60f, new Vector3(0.8f, 0.8f, 0.8f));
+        var crate = Item("Heavy Crate", new Vector3(-1.2f, 0.41f, -1.5f), 60f, new Vector3(0.8f, 0.8f, 0.8f));
         AddGrip("Handle", crate.transform, new Vector3(0, 0.4f, 0));
         var pull = Item("Pull Target", new Vector3(-1f, 1.01f, -8f), 1f, new Vector3(0.2f, 0.2f, 0.2f));
         AddGrip("Handle", pull.transform, Vector3.zero);

@@ -160,7 +160,9 @@ public static class World
         var want = Space.rotation * new Vector3(stick.x, 0, stick.y) * speed;
         var v = Pelvis.velocity;
         bool grounded = Mathf.Abs(v.y) < 0.05f;
-        var h = Vector3.MoveTowards(new Vector3(v.x, 0, v.z), want, (grounded ? 12f : 2f) * dt);
+        // With the stick let go the body coasts: only friction slows it.
+        var h = new Vector3(v.x, 0, v.z);
+        if (stick.sqrMagnitude > 1e-4f) h = Vector3.MoveTowards(h, want, (grounded ? 12f : 2f) * dt);
         Pelvis.velocity = new Vector3(h.x, v.y, h.z);
         if (R._AButtonDown_k__BackingField && grounded) Pelvis.velocity += Vector3.up * 4f;
 
