@@ -170,6 +170,7 @@ public static class Goku
             }
         }
 
+        GokuHealth.Update(rig);
         // Flight and the camera toggle above still work with the preset off.
         if (!Active)
         {
@@ -182,6 +183,7 @@ public static class Goku
         UpdateBlasts(dt);
         _blastPoseT -= dt;
         UpdateBeam(dt);
+        Dodge.Update(rig, dt);
 
         // The rest only fires while the game is focused
         if (menu || !K.Focused)

@@ -113,9 +113,12 @@ public static class PalletFx
             // Everyone in the Fusion lobby sees the same effect, not just the caster.
             if (FusionLink.InLobby && FusionLink.Spawn(s, pos, rot, life, _pending)) return true;
 
-            // SpawnAsync's overloads need every argument spelled out.
+            // SpawnAsync's overloads need every argument spelled out. The spawned effect is kept
+            // until its life ends or it is told to stop.
+            int handle = _pending;
             AssetSpawner.SpawnAsync(s, pos, rot, new Il2CppSystem.Nullable<Vector3>(),
-                null, false, new Il2CppSystem.Nullable<int>(), null, null, null);
+                null, false, new Il2CppSystem.Nullable<int>(),
+                (System.Action<GameObject>)(go => _local.Add((Time.unscaledTime + life, go, handle))), null, null);
             return true;
         }
         catch (System.Exception e) { Log.Once("pallet spawn", e); return false; }

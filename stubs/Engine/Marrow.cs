@@ -102,7 +102,12 @@ namespace Il2CppSLZ.Marrow.SceneStreaming
 
 namespace Il2CppSLZ.Marrow.AI
 {
-    public class AIBrain : MonoBehaviour { public bool isDead; public float health = 100f; }
+    public class AIBrain : MonoBehaviour
+    {
+        public bool isDead;
+        public float health = 100f;
+        public void TakeDamage(float damage) { health = Mathf.Max(0f, health - damage); isDead |= health <= 0f; }
+    }
 }
 
 namespace Il2CppSLZ.Marrow.Interaction
@@ -280,7 +285,12 @@ namespace Il2CppSLZ.Marrow
             if (curr_Health <= 0f) deathIsImminent = true;
         }
     }
-    public class Player_Health : Health { }
+    public class Player_Health : Health
+    {
+        /// <summary>A hit on the player from a direction: what the game's attacks call.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ReceiveHit(float damage, Vector3 direction) => TAKEDAMAGE(damage);
+    }
 
     public class Rig : MonoBehaviour
     {

@@ -219,3 +219,47 @@ namespace UnityEngine.Rendering
         public static void BeginCamera(Camera c) => beginCameraRendering?.Invoke(default, c);
     }
 }
+
+namespace UnityEngine
+{
+    public enum AudioType { UNKNOWN = 0, MPEG = 13 }
+
+    /// <summary>A clip as loaded; it remembers the file it came from.</summary>
+    public class AudioClip : Object { public string File; }
+
+    /// <summary>Plays nothing here, but keeps what it would play.</summary>
+    public class AudioSource : Behaviour
+    {
+        public AudioClip clip { get; set; }
+        public bool loop { get; set; }
+        public float spatialBlend { get; set; } = 1f;
+        public bool isPlaying { get; private set; }
+        public void Play() => isPlaying = clip != null;
+        public void Stop() => isPlaying = false;
+    }
+}
+
+namespace UnityEngine.Networking
+{
+    /// <summary>A file request: it completes on a later frame, with the file's clip or an error.</summary>
+    public class UnityWebRequest : System.IDisposable
+    {
+        internal string Path;
+        int _sent = -1;
+        public enum Result { InProgress, Success, ConnectionError }
+        public bool isDone => _sent >= 0 && Time.frameCount > _sent;
+        public Result result => !isDone ? Result.InProgress : System.IO.File.Exists(Path) ? Result.Success : Result.ConnectionError;
+        public UnityWebRequest SendWebRequest() { _sent = Time.frameCount; return this; }
+        public void Dispose() { }
+    }
+
+    public static class UnityWebRequestMultimedia
+    {
+        public static UnityWebRequest GetAudioClip(string uri, AudioType type) => new() { Path = new System.Uri(uri).LocalPath };
+    }
+
+    public static class DownloadHandlerAudioClip
+    {
+        public static AudioClip GetContent(UnityWebRequest r) => r.result == UnityWebRequest.Result.Success ? new AudioClip { File = r.Path, name = System.IO.Path.GetFileName(r.Path) } : null;
+    }
+}

@@ -72,7 +72,7 @@ public static class Commands
                 // The game closes its own menu, as it does on its own now and then.
                 UIRig.Instance?.popUpMenu?.Deactivate();
                 break;
-            case "damage": World.Rig?.health.TAKEDAMAGE(F(a[1])); break;
+            case "damage": World.Rig?.health.ReceiveHit(F(a[1]), a.Length > 4 ? new Vector3(F(a[2]), F(a[3]), F(a[4])) : Vector3.forward); break;
             case "bonemenu": BoneMenu(a); break;
             case "lobby": LabFusion.Network.NetworkInfo.HasServer = a[1] == "on"; Out("[game] lobby " + a[1]); break;
             case "quit": Program.Quit = true; break;
@@ -131,7 +131,7 @@ public static class Commands
             case "rig":
                 var av = rig.avatar;
                 Out($"rig pos {V(rig.transform.position)} yaw {rig.transform.eulerAngles.y:0.0} crouched {World.Crouched} seated {World.SeatedIn?.name ?? "-"} " +
-                    $"pelvis v {V(World.Pelvis.velocity)} cursor hidden {Native.stub_show_count() < 0} health {rig.health.curr_Health:0}/{rig.health.max_Health:0} paused {TimeManager._isPaused} timeScale {Time.timeScale}");
+                    $"pelvis v {V(World.Pelvis.velocity)} gravity {World.Pelvis.useGravity} cursor hidden {Native.stub_show_count() < 0} health {rig.health.curr_Health:0}/{rig.health.max_Health:0} paused {TimeManager._isPaused} timeScale {Time.timeScale}");
                 Out($"avatar upper {av._strengthUpper:0.00} lower {av._strengthLower:0.00} grip {av._strengthGrip:0.00} speed {av._speed:0.00} calibrations {rig.physicsRig.Calibrations}");
                 break;
             case "devices":
@@ -180,6 +180,10 @@ public static class Commands
                 foreach (var k in UnityEngine.Object.FindObjectsOfType<Kart>())
                     Out($"vehicle {k.name} pos {V(k.transform.position)} yaw {k.transform.eulerAngles.y:0.0} speed {k.Speed:0.00} wheel {k.Wheel.angle:0.0} driver {(k.Driver.rigManager != null)} passenger {(k.Passenger.rigManager != null)}");
                 break;
+            case "audio":
+                foreach (var src in UnityEngine.Object.FindObjectsOfType<AudioSource>())
+                    Out($"audio {src.name} clip {src.clip?.File ?? "-"} playing {src.isPlaying} loop {src.loop} 2D {src.spatialBlend == 0f}");
+                break;
             case "prefs":
                 Out("prefs file " + MelonPreferences.FilePath);
                 if (File.Exists(MelonPreferences.FilePath)) foreach (var l in File.ReadAllLines(MelonPreferences.FilePath)) Out("  " + l);
@@ -187,7 +191,7 @@ public static class Commands
             case "bonemenu":
                 foreach (var l in Page.Root.Tree()) Out("  " + l);
                 break;
-            default: throw new ArgumentException("show rig|devices|hands|camera|slots|menu|gui|bodies|vehicle|prefs|bonemenu");
+            default: throw new ArgumentException("show rig|devices|hands|camera|slots|menu|gui|bodies|vehicle|audio|prefs|bonemenu");
         }
     }
 }

@@ -179,7 +179,7 @@ public static class Hands
             hit = rh.collider.name;
             rh.rigidbody?.AddForceAtPosition(fp.forward * 5f, rh.point, ForceMode.Impulse);
             var brain = rh.collider.GetComponentInParent<AIBrain>();
-            if (brain != null && !brain.isDead) { brain.health -= 25f; if (brain.health <= 0f) brain.isDead = true; }
+            if (brain != null && !brain.isDead) brain.TakeDamage(25f);
             break;
         }
         MelonLogger.Msg($"[game] {gun.name} fired from {fp.position} along {fp.forward}, hit {hit} ({gun.rounds + (gun.chambered ? 1 : 0)} left)");

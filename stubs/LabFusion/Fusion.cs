@@ -65,6 +65,7 @@ namespace LabFusion.RPC
         public static void Despawn(DespawnRequestInfo info)
         {
             if (!Entities.Remove(info.EntityID, out var e)) return;
+            Console.Out.WriteLine($"[LabFusion] despawned entity {info.EntityID} ({e.Object?.name})");
             if (e.Object != null) UnityEngine.Object.Destroy(e.Object);
         }
     }

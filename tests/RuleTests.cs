@@ -1,15 +1,20 @@
 using FlatPlayer;
 using Game;
+using System.Linq;
 using Il2CppSLZ.Marrow;
+using Il2CppSLZ.Marrow.Data;
+using Il2CppSLZ.Marrow.Pool;
+using Il2CppSLZ.Marrow.Warehouse;
+using LabFusion.RPC;
 using UnityEngine;
 using Xunit;
 
 namespace Tests;
 
 /// <summary>Rules the jobs rest on, run against the mod's own classes in this process.</summary>
-public class InputRuleTests
+public class RuleTests
 {
-    static InputRuleTests()
+    static RuleTests()
     {
         Native.Map(typeof(K).Assembly);
         Prefs.Init();
@@ -154,5 +159,75 @@ public class InputRuleTests
         pelvis.velocity = new Vector3(20, 0, 0);
         AntiFling.Update(rig, 0.02f);
         Assert.Equal(20f, pelvis.velocity.x);
+    }
+
+    [Fact]
+    public void PalletFx_HandlesCountUp_DespawnMarksStopped_UpdateForgets()
+    {
+        var wh = AssetWarehouse.Instance = new AssetWarehouse { initialized = true };
+        wh.Crates["guardpost.FlatPlayerGoku.Spawnable.KiBlastBlue"] = null;
+        wh.Crates["guardpost.FlatPlayerGoku.Spawnable.BurstBlue"] = null;
+        int h = PalletFx.SpawnHandle("Burst Blue", Vector3.zero, Quaternion.identity, 5f);
+        Assert.True(h > 0);
+        // A title the pallet lacks fails, and uses up its handle.
+        Assert.Equal(0, PalletFx.SpawnHandle("Nothing", Vector3.zero, Quaternion.identity, 5f));
+        Assert.Equal(h + 2, PalletFx.SpawnHandle("Burst Blue", Vector3.zero, Quaternion.identity, 5f));
+        var fx = new GameObject("fx").AddComponent<Poolee>();
+        AssetSpawner.Pending[^2].done(fx.gameObject);
+        Assert.False(PalletFx.Stopped(h));
+        PalletFx.Despawn(h);
+        Assert.True(PalletFx.Stopped(h));
+        PalletFx.Update();
+        Assert.True(fx.Despawned);
+        Assert.False(PalletFx.Stopped(h));
+        Assert.False(PalletFx.Stopped(0));
+    }
+
+    [Fact]
+    public void FusionSpawner_DespawnsWhenTheLifeEndsOrTheEffectStops()
+    {
+        var s = new Spawnable { crateRef = new SpawnableCrateReference("x") };
+        FusionSpawner.Spawn(s, Vector3.zero, Quaternion.identity, 0.5f, 0);
+        AssetSpawner.Pending.Last().done(new GameObject("a"));
+        FusionSpawner.Spawn(s, Vector3.zero, Quaternion.identity, 9f, 77);
+        AssetSpawner.Pending.Last().done(new GameObject("b"));
+        Assert.Equal(2, NetworkAssetSpawner.Entities.Count);
+        Time.Step(0.3f);
+        FusionSpawner.Update();
+        Assert.Equal(2, NetworkAssetSpawner.Entities.Count);
+        PalletFx.Despawn(77);
+        Time.Step(0.3f);
+        FusionSpawner.Update();
+        Assert.Empty(NetworkAssetSpawner.Entities);
+        Assert.False(PalletFx.Stopped(77));
+    }
+
+    static Gun GunWith(float length, params (Vector3 at, Vector3 size)[] parts)
+    {
+        var gun = new GameObject("gun " + length).AddComponent<Gun>();
+        gun.firePointTransform = new GameObject("fp").transform;
+        gun.firePointTransform.SetParent(gun.transform, false);
+        foreach (var (at, size) in parts.Append((new Vector3(0, 0, -length / 2), new Vector3(0.03f, 0.03f, length))))
+        {
+            var p = new GameObject("part");
+            p.transform.SetParent(gun.transform, false);
+            p.transform.localPosition = at;
+            p.AddComponent<MeshFilter>().sharedMesh = Mesh.Box(size);
+            p.AddComponent<MeshRenderer>();
+        }
+        return gun;
+    }
+
+    [Fact]
+    public void GunGeometry_SightHeightFromTheFrontPost_OrFromAnOpticOnALongGun()
+    {
+        // A front post 3 cm tall at the muzzle of a 30 cm barrel.
+        var pistol = GunGeometry.Of(GunWith(0.3f, (new Vector3(0, 0.02f, -0.01f), new Vector3(0.004f, 0.02f, 0.004f))));
+        Assert.Equal(0.3f, pistol.Length, 3);
+        Assert.Equal(0.028f, pistol.SightHeight, 3);
+        // On an 80 cm gun an optic 8 cm up, well behind the post, sets the sight line.
+        var rifle = GunGeometry.Of(GunWith(0.8f, (new Vector3(0, 0.02f, -0.01f), new Vector3(0.004f, 0.02f, 0.004f)),
+            (new Vector3(0, 0.06f, -0.5f), new Vector3(0.03f, 0.04f, 0.1f))));
+        Assert.Equal(0.055f, rifle.SightHeight, 3);
     }
 }
