@@ -44,6 +44,11 @@ public class BasicJobTests
         // Out of focus the mouse is ignored and the cursor is given back.
         Assert.Equal(Vec(cams[1], "forward"), Vec(cams[2], "forward"));
         Assert.Contains("cursor hidden False", Line(o, "rig pos"));
+
+        // A snap-turning rig is found out and the body follows the view in its steps.
+        var snap = Run("wait 10;mouse 2000 0;wait 120;show rig", "--snap-turn");
+        Assert.Contains("snap turning detected (30 deg steps)", snap);
+        Assert.Equal(150f, After(Line(snap, "rig pos"), "yaw"));
     }
 
     [Fact]
@@ -86,7 +91,7 @@ public class BasicJobTests
     public void Overlays_CrosshairSpreadsWithWalkAndFadesWhileAiming_PadMenuCursor_Messages()
     {
         var o = Run("wait 5;show gui;key down W;wait 40;show gui;key up W;key down RMB;wait 30;show gui;key up RMB;" +
-                    "key tap P;wait 2;show gui;pad plug;wait 130;key tap Tab;wait 20;pad stick left 1 0;wait 10;show gui");
+                    "key tap P;wait 2;show gui;pad plug;wait 130;key tap Tab;wait 20;pad stick left 1 0;wait 10;show gui;pad stick left 0 0;mouse 50 0;wait 2;show gui");
         var guis = o.Split("gui ");
         // Still: the top arm's outline ends 8 px above the centre; walking pushes it out.
         Assert.Contains("box (x:958, y:522, width:4, height:12) a 0.55", guis[1]);
@@ -94,6 +99,8 @@ public class BasicJobTests
         Assert.Contains("0 draws", guis[3]);
         Assert.Contains("\"Third person\"", guis[4]);
         Assert.Contains("width:14, height:14) a 0.70", guis[5]);
+        // Real mouse use takes the cursor back from the pad.
+        Assert.Contains("0 draws", guis[6]);
     }
 
     [Fact]

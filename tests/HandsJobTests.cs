@@ -103,7 +103,7 @@ public class HandsJobTests
     public void Holsters_PutAwayAndDrawBack_PadYWalksTheFilledSlots()
     {
         var o = Run(TakePistol + "key tap 1;wait 30;show slots;key tap 1;wait 60;show hands;key tap 3;wait 30;pad plug;wait 130;pad tap Y;wait 60;show hands;show slots");
-        Assert.Contains("slot SideLf: Pistol", o);
+        Assert.Contains("slot SideLf: Pistol offBody True", o);
         Assert.EndsWith("holds Pistol", Lines(o, "Hand (right)")[0]);
         Assert.EndsWith("holds Pistol", Lines(o, "Hand (right)")[1]);
         Assert.Contains("slot BeltLf: empty", o);

@@ -15,10 +15,12 @@ public class MenuWheelVehicleTests
     [Fact]
     public void GameMenu_TabOpens_LaserBendsOntoTheCursor_ClickPicks_LockRefusesTheGamesClose_BAndEscClose()
     {
-        var o = Run(OpenAndPoint + "show menu;menu close;wait 2;show menu;key tap LMB;wait 10;show menu;" +
+        var o = Run(OpenAndPoint + "show menu;key down PgUp;wait 3;show devices;key up PgUp;menu close;wait 2;show menu;key tap LMB;wait 10;show menu;" +
                     "key tap Tab;wait 20;key tap B;wait 20;show menu;key tap Tab;wait 20;key tap Esc;wait 20;show menu;key tap Esc;wait 3");
         var menus = o.Split('\n').Where(l => l.StartsWith("menu open")).ToArray();
         Assert.Contains("laser on Button Spawnables", menus[0]);
+        // Page up scrolls the menu through both sticks.
+        Assert.Equal(1f, Vec(Line(o, "right read"), "stick").y);
         Assert.Contains("menu open True", menus[1]);
         Assert.Contains("picked Button Spawnables", o);
         Assert.Contains("menu open False", menus[2]);

@@ -158,8 +158,13 @@ public static class Commands
                     Out($"  renderer {r.name} enabled {r.enabled} shadow {r.shadowCastingMode} forcedOff {r.forceRenderingOff} layer {r.gameObject.layer} drawn {r.enabled && !r.forceRenderingOff && r.shadowCastingMode != UnityEngine.Rendering.ShadowCastingMode.ShadowsOnly && (m.cullingMask & (1 << r.gameObject.layer)) != 0}");
                 break;
             case "slots":
+                var pelvisCol = World.Pelvis.GetComponent<Collider>();
                 foreach (var c in rig.inventory.bodySlots)
-                    Out($"slot {c.name}: {(c.inventorySlotReceiver._slottedWeapon != null ? Hands.Root(c.inventorySlotReceiver._slottedWeapon.gameObject).name : "empty")}");
+                {
+                    var w = c.inventorySlotReceiver._slottedWeapon;
+                    var col = w != null ? Hands.Root(w.gameObject).GetComponentInChildren<Collider>() : null;
+                    Out($"slot {c.name}: {(w != null ? Hands.Root(w.gameObject).name : "empty")}{(col != null ? $" offBody {Physics.GetIgnoreCollision(col, pelvisCol)}" : "")}");
+                }
                 break;
             case "menu":
                 var pm = UIRig.Instance.popUpMenu;
