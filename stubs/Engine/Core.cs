@@ -14,7 +14,6 @@ namespace Il2CppInterop.Runtime.InteropTypes
         public Il2CppObjectBase() { Pointer = (IntPtr)System.Threading.Interlocked.Add(ref _next, 16); }
         public Il2CppObjectBase(IntPtr p) : this() { }
         public T TryCast<T>() where T : class => this as T;
-        public T Cast<T>() where T : class => (T)(object)this;
         public Il2CppSystem.Type GetIl2CppType() => new(GetType());
     }
 }
@@ -47,9 +46,7 @@ namespace Il2CppSystem
         public bool HasValue; public T Value;
         public Nullable(T v) { HasValue = true; Value = v; }
     }
-    public delegate void Action();
     public delegate void Action<T1, T2>(T1 a, T2 b);
-    public class Object : Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase { }
 }
 
 namespace Il2Cpp
@@ -60,7 +57,7 @@ namespace Il2Cpp
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, DontUnloadUnusedAsset = 32, HideAndDontSave = 61 }
+    public enum HideFlags { None = 0, DontUnloadUnusedAsset = 32 }
     public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
 
     public class Object : Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase
@@ -72,7 +69,6 @@ namespace UnityEngine
         public virtual string name { get => _name ?? ""; set => _name = value; }
         public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => (int)(Pointer.ToInt64() >> 4);
-        public bool IsAlive => !_destroyed;
 
         static bool Dead(Object o) => o is null || o._destroyed;
         public static bool operator ==(Object a, Object b) => Dead(a) ? Dead(b) : !Dead(b) && ReferenceEquals(a, b);
@@ -100,7 +96,6 @@ namespace UnityEngine
             return GameObject.Live.Where(g => g.activeInHierarchy).SelectMany(g => g.Components).OfType<T>()
                 .Where(c => c is not Behaviour b || b.enabled).ToArray();
         }
-        public static T Instantiate<T>(T o) where T : Object => o;
     }
 
     public class GameObject : Object
@@ -117,12 +112,10 @@ namespace UnityEngine
             Components.Add(new Transform { _go = this });
             Live.Add(this);
         }
-        public GameObject(string name, params System.Type[] comps) : this(name) { foreach (var t in comps) AddComponent(t); }
 
         public Transform transform => (Transform)Components[0];
         public GameObject gameObject => this;
         public int layer { get; set; }
-        public string tag { get; set; } = "Untagged";
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => !_destroyed && _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool on) => _activeSelf = on;
@@ -167,7 +160,6 @@ namespace UnityEngine
 
         /// <summary>Everything of a scene that was not kept with DontDestroyOnLoad, for a level load.</summary>
         public static void DestroyScene() { foreach (var g in Live.Where(g => g.transform.parent == null && !g.Persistent).ToArray()) g.Kill(); }
-        public static GameObject Find(string name) => Live.FirstOrDefault(g => g.name == name && g.activeInHierarchy);
     }
 
     public class Component : Object
@@ -184,7 +176,6 @@ namespace UnityEngine
         public T GetComponentInChildren<T>(bool inactive = false) where T : class => _go.GetComponentInChildren<T>(inactive);
         public T[] GetComponentsInChildren<T>(bool inactive = false) where T : class => _go.GetComponentsInChildren<T>(inactive);
         public T GetComponentInParent<T>(bool inactive = false) where T : class => _go.GetComponentInParent<T>(inactive);
-        public string tag => _go.tag;
     }
 
     public class Behaviour : Component
@@ -211,8 +202,6 @@ namespace UnityEngine
 
         public Transform parent { get => _parent; set => SetParent(value, true); }
         public Transform root => _parent == null ? this : _parent.root;
-        public int childCount => Children.Count;
-        public Transform GetChild(int i) => Children[i];
         public Transform Find(string n) => Children.FirstOrDefault(c => c.name == n);
 
         public void SetParent(Transform p) => SetParent(p, true);
@@ -236,7 +225,6 @@ namespace UnityEngine
             set => localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
         }
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => _parent == null ? localScale : Vector3.Scale(_parent.lossyScale, localScale);
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
         public Vector3 up => rotation * Vector3.up;
@@ -254,11 +242,7 @@ namespace UnityEngine
             return new Vector3(Div(l.x, localScale.x), Div(l.y, localScale.y), Div(l.z, localScale.z));
         }
         static float Div(float a, float b) => b == 0 ? 0 : a / b;
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) => TransformPoint(v) - TransformPoint(Vector3.zero);
-        public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-        public void Rotate(Vector3 axis, float deg) => localRotation = localRotation * Quaternion.AngleAxis(deg, axis);
 
         public bool IsChildOf(Transform t) { for (var x = this; x != null; x = x._parent) if (ReferenceEquals(x, t)) return true; return false; }
 

@@ -180,13 +180,11 @@ namespace Il2CppSLZ.Marrow
         public XRController LeftController { get; set; }
         public XRController RightController { get; set; }
         public XRHMD HMD { get; set; }
-        public bool LoaderStarted;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public Il2CppCysharp.Threading.Tasks.UniTask InitializeXRLoader()
         {
-            // The real loader would start the headset runtime and wait for it.
-            LoaderStarted = true;
+            // The real loader would start the headset runtime and wait for it; there is none here.
             return default;
         }
 

@@ -9,7 +9,6 @@ namespace UnityEngine
         public float x, y;
         public Vector2(float x, float y) { this.x = x; this.y = y; }
         public static Vector2 zero => new(0, 0);
-        public static Vector2 one => new(1, 1);
         public float magnitude => MathF.Sqrt(x * x + y * y);
         public float sqrMagnitude => x * x + y * y;
         public Vector2 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } }
@@ -17,8 +16,6 @@ namespace UnityEngine
         public static Vector2 ClampMagnitude(Vector2 v, float max) => v.sqrMagnitude > max * max ? v.normalized * max : v;
         public static Vector2 MoveTowards(Vector2 a, Vector2 b, float d) { var t = b - a; float m = t.magnitude; return m <= d || m == 0 ? b : a + t / m * d; }
         public static Vector2 Lerp(Vector2 a, Vector2 b, float t) { t = Mathf.Clamp01(t); return a + (b - a) * t; }
-        public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
-        public static float Dot(Vector2 a, Vector2 b) => a.x * b.x + a.y * b.y;
         public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
         public static Vector2 operator -(Vector2 a) => new(-a.x, -a.y);
@@ -45,7 +42,6 @@ namespace UnityEngine
         public static Vector3 up => new(0, 1, 0);
         public static Vector3 down => new(0, -1, 0);
         public static Vector3 right => new(1, 0, 0);
-        public static Vector3 left => new(-1, 0, 0);
         public static Vector3 forward => new(0, 0, 1);
         public static Vector3 back => new(0, 0, -1);
         public float magnitude => MathF.Sqrt(x * x + y * y + z * z);
@@ -117,7 +113,6 @@ namespace UnityEngine
         public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
         public static Quaternion Inverse(Quaternion q) => new(-q.x, -q.y, -q.z, q.w);
         public Quaternion normalized { get { float m = MathF.Sqrt(Dot(this, this)); return m < 1e-9f ? identity : new(x / m, y / m, z / m, w / m); } }
-        public static Quaternion Normalize(Quaternion q) => q.normalized;
 
         public static Quaternion AngleAxis(float deg, Vector3 axis)
         {
@@ -200,18 +195,10 @@ namespace UnityEngine
             float th = MathF.Acos(d), s = MathF.Sin(th), wa = MathF.Sin((1 - t) * th) / s, wb = MathF.Sin(t * th) / s;
             return new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb);
         }
-        public static Quaternion Lerp(Quaternion a, Quaternion b, float t) => Slerp(a, b, t);
         public static Quaternion RotateTowards(Quaternion a, Quaternion b, float maxDeg)
         {
             float ang = Angle(a, b);
             return ang < 1e-4f ? b : SlerpUnclamped(a, b, MathF.Min(1f, maxDeg / ang));
-        }
-        public void ToAngleAxis(out float angle, out Vector3 axis)
-        {
-            var q = normalized; if (q.w < 0) q = new(-q.x, -q.y, -q.z, -q.w);
-            angle = 2f * MathF.Acos(Mathf.Clamp(q.w, -1, 1)) * Mathf.Rad2Deg;
-            axis = new Vector3(q.x, q.y, q.z).normalized;
-            if (axis == Vector3.zero) axis = Vector3.right;
         }
         public bool Equals(Quaternion o) => x == o.x && y == o.y && z == o.z && w == o.w;
         public override bool Equals(object o) => o is Quaternion q && Equals(q);
@@ -221,38 +208,27 @@ namespace UnityEngine
 
     public static class Mathf
     {
-        public const float PI = MathF.PI, Deg2Rad = MathF.PI / 180f, Rad2Deg = 180f / MathF.PI, Infinity = float.PositiveInfinity, Epsilon = float.Epsilon;
+        public const float PI = MathF.PI, Deg2Rad = MathF.PI / 180f, Rad2Deg = 180f / MathF.PI;
         public static float Sin(float a) => MathF.Sin(a);
         public static float Cos(float a) => MathF.Cos(a);
-        public static float Tan(float a) => MathF.Tan(a);
-        public static float Atan(float a) => MathF.Atan(a);
         public static float Atan2(float y, float x) => MathF.Atan2(y, x);
-        public static float Asin(float a) => MathF.Asin(a);
-        public static float Acos(float a) => MathF.Acos(a);
         public static float Sqrt(float a) => MathF.Sqrt(a);
         public static float Exp(float a) => MathF.Exp(a);
-        public static float Pow(float a, float b) => MathF.Pow(a, b);
         public static float Abs(float a) => MathF.Abs(a);
-        public static int Abs(int a) => Math.Abs(a);
         public static float Sign(float a) => a >= 0f ? 1f : -1f;
         public static float Min(float a, float b) => a < b ? a : b;
         public static float Max(float a, float b) => a > b ? a : b;
         public static int Min(int a, int b) => a < b ? a : b;
         public static int Max(int a, int b) => a > b ? a : b;
         public static float Round(float a) => MathF.Round(a, MidpointRounding.ToEven);
-        public static int RoundToInt(float a) => (int)MathF.Round(a, MidpointRounding.ToEven);
         public static int FloorToInt(float a) => (int)MathF.Floor(a);
-        public static float Floor(float a) => MathF.Floor(a);
         public static float Clamp(float v, float a, float b) => v < a ? a : v > b ? b : v;
         public static int Clamp(int v, int a, int b) => v < a ? a : v > b ? b : v;
         public static float Clamp01(float v) => Clamp(v, 0f, 1f);
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-        public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
-        public static float InverseLerp(float a, float b, float v) => a == b ? 0f : Clamp01((v - a) / (b - a));
         public static float MoveTowards(float a, float b, float d) => MathF.Abs(b - a) <= d ? b : a + MathF.Sign(b - a) * d;
         public static float Repeat(float t, float len) => Clamp(t - MathF.Floor(t / len) * len, 0f, len);
         public static float DeltaAngle(float a, float b) { float d = Repeat(b - a, 360f); return d > 180f ? d - 360f : d; }
-        public static float SmoothStep(float a, float b, float t) { t = Clamp01(t); t = t * t * (3 - 2 * t); return a + (b - a) * t; }
         public static bool Approximately(float a, float b) => MathF.Abs(b - a) < MathF.Max(1e-6f * MathF.Max(MathF.Abs(a), MathF.Abs(b)), 1.1e-44f * 8);
     }
 
@@ -261,8 +237,6 @@ namespace UnityEngine
         public float r, g, b, a;
         public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public static Color white => new(1, 1, 1, 1);
-        public static Color black => new(0, 0, 0, 1);
-        public static Color clear => new(0, 0, 0, 0);
         public static Color operator *(Color c, float k) => new(c.r * k, c.g * k, c.b * k, c.a * k);
         public override string ToString() => $"RGBA({r:F3}, {g:F3}, {b:F3}, {a:F3})";
     }
@@ -271,7 +245,6 @@ namespace UnityEngine
     {
         public float x, y, width, height;
         public Rect(float x, float y, float w, float h) { this.x = x; this.y = y; width = w; height = h; }
-        public Vector2 center => new(x + width / 2, y + height / 2);
         public override string ToString() => $"(x:{x:F0}, y:{y:F0}, width:{width:F0}, height:{height:F0})";
     }
 
@@ -284,7 +257,6 @@ namespace UnityEngine
         public Vector3 max => center + extents;
         public void Encapsulate(Vector3 p) { var lo = Vector3.Min(min, p); var hi = Vector3.Max(max, p); center = (lo + hi) * 0.5f; extents = (hi - lo) * 0.5f; }
         public Vector3 ClosestPoint(Vector3 p) => Vector3.Min(Vector3.Max(p, min), max);
-        public bool Contains(Vector3 p) => ClosestPoint(p) == p;
         public float SqrDistance(Vector3 p) => (ClosestPoint(p) - p).sqrMagnitude;
         public override string ToString() => $"Center: {center}, Extents: {extents}";
     }
@@ -293,7 +265,6 @@ namespace UnityEngine
     {
         public Vector3 origin, direction;
         public Ray(Vector3 o, Vector3 d) { origin = o; direction = d.normalized; }
-        public Vector3 GetPoint(float d) => origin + direction * d;
     }
 
     public static class Random

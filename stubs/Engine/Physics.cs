@@ -49,22 +49,15 @@ namespace UnityEngine
         public float height { get; set; } = 2f;
         internal override Bounds Local => new(center, new Vector3(radius * 2f, height, radius * 2f));
     }
-    public class MeshCollider : Collider { }
 
     public class Rigidbody : Component
     {
         public Vector3 velocity { get; set; }
-        public Vector3 angularVelocity { get; set; }
         public float mass { get; set; } = 1f;
-        public float drag { get; set; }
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
         public Vector3 centerOfMass { get; set; }
         public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
-        public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        public void MovePosition(Vector3 p) => transform.position = p;
-        public void MoveRotation(Quaternion r) => transform.rotation = r;
         public void AddForce(Vector3 f, ForceMode mode = ForceMode.Force)
         {
             if (isKinematic) return;
@@ -78,17 +71,13 @@ namespace UnityEngine
             };
         }
         public void AddForceAtPosition(Vector3 f, Vector3 at, ForceMode mode = ForceMode.Force) => AddForce(f, mode);
-        public void AddTorque(Vector3 t, ForceMode mode = ForceMode.Force) { if (!isKinematic) angularVelocity += t / mass; }
-        public void WakeUp() { }
     }
 
     public class Joint : Component
     {
         public Rigidbody connectedBody { get; set; }
-        public Vector3 anchor { get; set; }
         public Vector3 axis { get; set; } = Vector3.right;
     }
-    public class ConfigurableJoint : Joint { }
     public class FixedJoint : Joint { }
     public struct JointLimits { public float min, max; }
     public struct JointSpring { public float spring, damper, targetPosition; }
@@ -96,7 +85,6 @@ namespace UnityEngine
     public class HingeJoint : Joint
     {
         public bool useSpring { get; set; }
-        public bool useLimits { get; set; }
         public JointSpring spring { get; set; }
         public JointLimits limits { get; set; }
         public float angle { get; set; }
@@ -173,7 +161,6 @@ namespace UnityEngine
             return all.Length > 0;
         }
         public static bool Raycast(Vector3 o, Vector3 d, float max = float.PositiveInfinity, int mask = ~0, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Raycast(o, d, out _, max, mask, q);
-        public static bool Raycast(Ray r, out RaycastHit hit, float max = float.PositiveInfinity, int mask = ~0, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Raycast(r.origin, r.direction, out hit, max, mask, q);
 
         /// <summary>
         /// One plain step for every free body: gravity, velocity, and a stop on the first solid surface

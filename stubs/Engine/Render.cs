@@ -50,14 +50,12 @@ namespace UnityEngine
     {
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
         public int cullingMask { get; set; } = ~0;
         public float depth { get; set; }
         public RenderTexture targetTexture { get; set; }
         public StereoTargetEyeMask stereoTargetEye { get; set; } = StereoTargetEyeMask.Both;
         public Rect rect { get; set; } = new(0, 0, 1, 1);
         public static Camera[] allCameras => FindObjectsOfType<Camera>();
-        public static Camera main => allCameras.FirstOrDefault(c => c.tag == "MainCamera");
         public void ResetWorldToCameraMatrix() { }
         public void ResetProjectionMatrix() { }
         public void ResetCullingMatrix() { }
@@ -97,12 +95,11 @@ namespace UnityEngine
     {
         readonly Dictionary<string, Color> _colors = new();
         public Shader shader { get; }
-        public Material(Shader s) { shader = s; name = s?.name ?? "Default-Material"; if (s != null) { _colors["_BaseColor"] = Color.white; _colors["_EmissionColor"] = Color.black; } }
+        public Material(Shader s) { shader = s; name = s?.name ?? "Default-Material"; if (s != null) { _colors["_BaseColor"] = Color.white; _colors["_EmissionColor"] = new Color(0, 0, 0); } }
         public Material(Material m) : this(m?.shader) { }
         public Color color { get; set; } = Color.white;
         public bool HasProperty(string n) => _colors.ContainsKey(n);
         public void SetColor(string n, Color c) => _colors[n] = c;
-        public Color GetColor(string n) => _colors.TryGetValue(n, out var c) ? c : Color.black;
         public void EnableKeyword(string k) { }
     }
 
@@ -131,7 +128,7 @@ namespace UnityEngine
         }
     }
 
-    public class MeshFilter : Component { public Mesh sharedMesh { get; set; } public Mesh mesh { get => sharedMesh; set => sharedMesh = value; } }
+    public class MeshFilter : Component { public Mesh sharedMesh { get; set; } }
 
     public class Renderer : Component
     {
@@ -188,7 +185,7 @@ namespace UnityEngine
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
     public class GUIStyle
     {
-        public GUIStyle() { }
+        internal GUIStyle() { }
         public GUIStyle(GUIStyle other) { fontSize = other.fontSize; fontStyle = other.fontStyle; alignment = other.alignment; }
         public int fontSize { get; set; }
         public FontStyle fontStyle { get; set; }
@@ -204,7 +201,6 @@ namespace UnityEngine
         public static GUISkin skin { get; } = new();
         public static void DrawTexture(Rect r, Texture t) => Drawn.Add(("box", r, color, null));
         public static void Label(Rect r, string s, GUIStyle style) => Drawn.Add(("label", r, color, s));
-        public static void Label(Rect r, string s) => Drawn.Add(("label", r, color, s));
     }
 }
 

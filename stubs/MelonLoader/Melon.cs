@@ -32,7 +32,6 @@ namespace MelonLoader
     public class MelonLogger
     {
         public static void Msg(string s) => Write(null, s);
-        public static void Warning(string s) => Write(null, "WARNING: " + s);
         public static void Error(string s) => Write(null, "ERROR: " + s);
         internal static void Write(string section, string s)
         {
@@ -44,8 +43,6 @@ namespace MelonLoader
             readonly string _name;
             public Instance(string name) { _name = name; }
             public void Msg(string s) => Write(_name, s);
-            public void Warning(string s) => Write(_name, "WARNING: " + s);
-            public void Error(string s) => Write(_name, "ERROR: " + s);
         }
     }
 
@@ -81,7 +78,6 @@ namespace MelonLoader
     public class MelonPreferences_Entry<T> : MelonPreferences_Entry
     {
         public T Value { get; set; }
-        public T DefaultValue { get; internal set; }
         public override object BoxedValue { get => Value; set => Value = (T)Convert.ChangeType(value, typeof(T), System.Globalization.CultureInfo.InvariantCulture); }
     }
 
@@ -92,7 +88,7 @@ namespace MelonLoader
 
         public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T default_value, string display_name = null, string description = null)
         {
-            var e = new MelonPreferences_Entry<T> { Identifier = identifier, Description = description, Value = default_value, DefaultValue = default_value };
+            var e = new MelonPreferences_Entry<T> { Identifier = identifier, Description = description, Value = default_value };
             // A value saved by an earlier run wins over the default.
             if (MelonPreferences.Saved(Identifier, identifier) is object saved)
                 try { e.BoxedValue = saved; } catch (Exception) { }
