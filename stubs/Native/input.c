@@ -51,4 +51,5 @@ int stub_show_count(void) { return show_count; }
 void stub_pad_plug(int slot) { pad_slot = slot; }
 void stub_pad_buttons(int mask) { pad.buttons = (uint16_t)mask; }
 void stub_pad_sticks(int lx, int ly, int rx, int ry) { pad.lx = (int16_t)lx; pad.ly = (int16_t)ly; pad.rx = (int16_t)rx; pad.ry = (int16_t)ry; }
-void stub_pad_triggers(int lt, int rt) { pad.lt = (uint8_t)lt; pad.rt = (uint8_t)rt; }
+/* A negative value leaves that trigger as it is. */
+void stub_pad_triggers(int lt, int rt) { if (lt >= 0) pad.lt = (uint8_t)lt; if (rt >= 0) pad.rt = (uint8_t)rt; }
