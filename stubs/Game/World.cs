@@ -82,7 +82,7 @@ public static class World
             var t = b.GetType();
             if (!_updates.TryGetValue(t, out var u))
                 _updates[t] = u = t.GetMethod("Update", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
-            if (u != null && t.Assembly != typeof(World).Assembly) u.Invoke(b, null);
+            u?.Invoke(b, null);
         }
         foreach (var m in Program.Mods) m.OnLateUpdate();
         foreach (var c in Camera.allCameras) RenderPipelineManager.BeginCamera(c);
