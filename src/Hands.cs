@@ -38,12 +38,14 @@ namespace FlatPlayer
             if (free)
             {
                 Vector3 to = pos - Eye;
+                // Hits come nearest first, so the first that counts is the one the hand stops at.
                 foreach (var h in Physics.RaycastAll(Eye, to.normalized, to.magnitude, ~0, QueryTriggerInteraction.Ignore))
                 {
                     if (h.collider == null || IsPlayer(h.collider) || HeldNoCollide.Holds(h.collider)) continue;
                     float d = Mathf.Max(0f, h.distance - 0.08f);
-                    block = Mathf.Max(block, to.magnitude - d);
-                    pos = Eye + to.normalized * Mathf.Min(d, (pos - Eye).magnitude);
+                    block = to.magnitude - d;
+                    pos = Eye + to.normalized * d;
+                    break;
                 }
             }
 
@@ -221,19 +223,7 @@ namespace FlatPlayer
                 now.Add(root.Pointer);
                 foreach (var c in root.GetComponentsInChildren<Collider>()) if (c != null) _held.Add(c.Pointer);
                 if (_items.TryGetValue(root.Pointer, out var e)) { _items[root.Pointer] = (e.root, e.pairs, 0f); continue; }
-                var pairs = new List<(Collider, Collider)>();
-                var body = Slots.BodyCols(rig);
-                foreach (var c in root.GetComponentsInChildren<Collider>())
-                {
-                    if (c == null || c.isTrigger) continue;
-                    foreach (var b in body)
-                    {
-                        if (b.transform.IsChildOf(root.transform)) continue;
-                        Physics.IgnoreCollision(c, b, true);
-                        pairs.Add((c, b));
-                    }
-                }
-                _items[root.Pointer] = (root, pairs, 0f);
+                _items[root.Pointer] = (root, Slots.IgnoreBody(root, rig), 0f);
             }
             var gone = new List<nint>();
             foreach (var kv in _items)

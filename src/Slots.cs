@@ -165,22 +165,30 @@ public static class Slots
         {
             var rig = Flat.Rig;
             if (itemRoot == null || rig?.physicsRig == null) return;
-            var body = BodyCols(rig);
-            foreach (var c in itemRoot.GetComponentsInChildren<Collider>())
-            {
-                if (c == null || c.isTrigger) continue;
-                foreach (var b in body)
-                {
-                    // Skips colliders of the item itself when it is parented under the rig.
-                    if (b.transform.IsChildOf(itemRoot.transform)) continue;
-                    Physics.IgnoreCollision(c, b, true);
-                    _ignored.Add((c, b));
-                }
-            }
+            _ignored.AddRange(IgnoreBody(itemRoot, rig));
             // Max, so a shorter call never cuts short a longer wait already running.
             _ignoreT = Mathf.Max(_ignoreT, seconds);
         }
         catch (System.Exception e) { Log.Once("holster no collide", e); }
+    }
+
+    // Ignores every solid collider of the item against the player's body; the pairs, to restore later.
+    internal static System.Collections.Generic.List<(Collider, Collider)> IgnoreBody(GameObject itemRoot, RigManager rig)
+    {
+        var pairs = new System.Collections.Generic.List<(Collider, Collider)>();
+        var body = BodyCols(rig);
+        foreach (var c in itemRoot.GetComponentsInChildren<Collider>())
+        {
+            if (c == null || c.isTrigger) continue;
+            foreach (var b in body)
+            {
+                // Skips colliders of the item itself when it is parented under the rig.
+                if (b.transform.IsChildOf(itemRoot.transform)) continue;
+                Physics.IgnoreCollision(c, b, true);
+                pairs.Add((c, b));
+            }
+        }
+        return pairs;
     }
 
     /// <summary>
@@ -305,7 +313,7 @@ public static class Slots
     }
 
     // Every non-trigger collider under the rig, inactive ones included.
-    internal static System.Collections.Generic.List<Collider> BodyCols(RigManager rig)
+    private static System.Collections.Generic.List<Collider> BodyCols(RigManager rig)
     {
         var list = new System.Collections.Generic.List<Collider>();
         foreach (var c in rig.GetComponentsInChildren<Collider>(true))
