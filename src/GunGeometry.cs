@@ -193,8 +193,8 @@ namespace FlatPlayer
                 front = Mathf.Max(front, p.y);
             }
 
-            // No sight post is measured, so the rear branch below does not apply.
-            float rear = float.NaN;
+            // The top of the sight post, from the triangles themselves; NaN when there is none.
+            float rear = FrontPost(root, fp, length);
             if (Prefs.Debug.Value)
                 Log.Msg($"[FlatPlayer]   {gun.name} raw: post {(float.IsNaN(rear) ? -99f : rear * 100f):0.0} cm, top {highest * 100f:0.0} cm, front sight {(front == float.MinValue ? -99f : front * 100f):0.0} cm, length {length:0.00}");
 

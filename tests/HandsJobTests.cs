@@ -22,7 +22,7 @@ public class HandsJobTests
         var hip = Vec(guns[0], "muzzle");
         Assert.True(hip.x > 0.1f && hip.y < -0.1f, guns[0]);
         Assert.Equal((0f, 0f, 1f), Vec(guns[0], "along"));
-        // Aimed: on the view line, the sights (2 cm over the bore) at the eye.
+        // Aimed: on the view line, the measured sight post (2.25 cm over the bore) at the eye.
         var ads = Vec(guns[1], "muzzle");
         Assert.Equal(0f, ads.x, 2);
         Assert.Equal(-0.02f, ads.y, 2);

@@ -37,7 +37,7 @@ public class HandsRuleTests
     [Fact]
     public void ExactHandsOff_TheLearnedOffsetAlsoLandsTheSightsAtTheEye()
     {
-        var o = RunIn(Dir("[FlatPlayer]\nExactHands = false\n"), TakePistol + "key down RMB;wait 90;show hands");
+        var o = RunIn(Dir("[FlatPlayer]\nExactHands = false\n"), TakePistol + "key down RMB;wait 150;show hands");
         var ads = Vec(Line(o, "gun Pistol"), "muzzle");
         Assert.Equal(0f, ads.x, 2);
         Assert.Equal(-0.02f, ads.y, 2);

@@ -221,13 +221,15 @@ public class RuleTests
     [Fact]
     public void GunGeometry_SightHeightFromTheFrontPost_OrFromAnOpticOnALongGun()
     {
-        // A front post 3 cm tall at the muzzle of a 30 cm barrel.
+        // A front post 3 cm tall at the muzzle of a 30 cm barrel: its top, less 1 mm.
         var pistol = GunGeometry.Of(GunWith(0.3f, (new Vector3(0, 0.02f, -0.01f), new Vector3(0.004f, 0.02f, 0.004f))));
         Assert.Equal(0.3f, pistol.Length, 3);
-        Assert.Equal(0.028f, pistol.SightHeight, 3);
-        // On an 80 cm gun an optic 8 cm up, well behind the post, sets the sight line.
-        var rifle = GunGeometry.Of(GunWith(0.8f, (new Vector3(0, 0.02f, -0.01f), new Vector3(0.004f, 0.02f, 0.004f)),
-            (new Vector3(0, 0.06f, -0.5f), new Vector3(0.03f, 0.04f, 0.1f))));
-        Assert.Equal(0.055f, rifle.SightHeight, 3);
+        Assert.Equal(0.029f, pistol.SightHeight, 3);
+        // Unreadable meshes give no post: on an 80 cm gun an optic 8 cm up, well behind the front
+        // sight, sets the sight line.
+        var rifleGun = GunWith(0.8f, (new Vector3(0, 0.02f, -0.01f), new Vector3(0.004f, 0.02f, 0.004f)),
+            (new Vector3(0, 0.06f, -0.5f), new Vector3(0.03f, 0.04f, 0.1f)));
+        foreach (var mf in rifleGun.GetComponentsInChildren<MeshFilter>()) mf.sharedMesh.isReadable = false;
+        Assert.Equal(0.055f, GunGeometry.Of(rifleGun).SightHeight, 3);
     }
 }

@@ -69,7 +69,7 @@ public static class Level
         go.AddComponent<WeaponSlot>();
         var gun = spawnGun ? go.AddComponent<SpawnGun>() : go.AddComponent<Gun>();
         gun.firePointTransform = Make("FirePoint", go.transform, new Vector3(0, 0.02f, muzzle)).transform;
-        // The body reaches from the muzzle back; the front sight stands 2.5 cm over the bore.
+        // The body reaches from the muzzle back; the front sight post tops out 2.25 cm over the bore.
         var body = go.transform.Find("Mesh");
         body.localPosition = new Vector3(0, 0.02f, muzzle - len / 2);
         body.GetComponent<MeshFilter>().sharedMesh = Mesh.Box(new Vector3(0.03f, 0.03f, len));
