@@ -7,6 +7,9 @@ namespace FlatPlayer
 {
     public static partial class Flat
     {
+        static Vector3 _easedL, _easedR;
+        static Quaternion _easedRotL = Quaternion.identity, _easedRotR = Quaternion.identity;
+
         /// <summary>
         /// Writes into the pad the controller pose (in root's space) that brings the physics hand to the
         /// wanted world pose. A free hand is kept out of walls; ease is how many seconds it takes to get
@@ -49,9 +52,14 @@ namespace FlatPlayer
                 }
             }
 
+            // Eased in root's frame, so that an eased pose moves and turns with the body.
+            ref Vector3 eased = ref left ? ref _easedL : ref _easedR;
+            ref Quaternion easedRot = ref left ? ref _easedRotL : ref _easedRotR;
             float t = ease > 0f && known ? Mathf.Clamp01(dt / ease) : 1f;
-            want = Vector3.Lerp(want, pos, t);
-            wantRot = Norm(Quaternion.Slerp(wantRot, rot, t));
+            eased = Vector3.Lerp(eased, root.InverseTransformPoint(pos), t);
+            easedRot = Norm(Quaternion.Slerp(easedRot, Quaternion.Inverse(root.rotation) * rot, t));
+            want = root.TransformPoint(eased);
+            wantRot = Norm(root.rotation * easedRot);
             known = true;
 
             Vector3 cPos;

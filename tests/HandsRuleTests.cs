@@ -1,3 +1,4 @@
+using System.Linq;
 using Xunit;
 using static Tests.Play;
 
@@ -14,6 +15,17 @@ public class HandsRuleTests
         // 40 degrees right: level, the pistol is nearer the aim; looking 45 degrees down, the box on the floor wins.
         Assert.Contains("grabbed Pistol", Run("wait 10;mouse 500 0;wait 3;key tap F;wait 30"));
         Assert.Contains("grabbed Light Box", Run("wait 10;mouse 500 563;wait 3;key tap F;wait 30"));
+    }
+
+    [Fact]
+    public void EmptyRightHand_StaysAtTheSideWhileWalkingSprintingAndTurning_AndStillEases()
+    {
+        var o = Run("wait 30;show devices;key down W;wait 60;show devices;key down LShift;wait 2;show devices;wait 60;show devices;mouse 800 0;wait 3;show devices");
+        var right = o.Split('\n').Where(l => l.StartsWith("right read")).ToArray();
+        // In the tracking space the hand keeps beside the body instead of trailing behind it.
+        foreach (var l in right) Assert.InRange(Vec(l, "pos").z, -0.1f, 0.25f);
+        // Two frames into the sprint the hand is still on its way to the sprinting pose.
+        Assert.True(Vec(right[2], "rot").x > Vec(right[3], "rot").x + 40f, right[2] + " / " + right[3]);
     }
 
     [Fact]
