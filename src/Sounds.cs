@@ -48,7 +48,7 @@ public static class Sounds
             if (clip == null) { Log.Msg("[FlatPlayer] could not load " + path); continue; }
             _clips[path] = clip;
             foreach (var src in new[] { _kame, _music })
-                if (src != null && src.clip == null && _playOnLoad.Remove(src) && Wants(src) == path) { src.clip = clip; src.Play(); }
+                if (src != null && src.clip == null && Wants(src) == path && _playOnLoad.Remove(src)) { src.clip = clip; src.Play(); }
         }
     }
 

@@ -202,6 +202,25 @@ public class RuleTests
         Assert.False(PalletFx.Stopped(77));
     }
 
+    [Fact]
+    public void Sounds_AFileArrivingStartsOnlyTheSourceThatWantsIt_TheOtherStillPlaysOnItsOwnArrival()
+    {
+        System.IO.Directory.CreateDirectory("UserData/FlatPlayer");
+        System.IO.File.WriteAllText("UserData/FlatPlayer/Kamehameha.mp3", "");
+        System.IO.File.WriteAllText("UserData/FlatPlayer/Music.mp3", "");
+        Sounds.KamehamehaStart();
+        Time.Step(1f / 60f);
+        // The music is asked for while the other file is still on its way.
+        Sounds.ToggleMusic();
+        Sounds.Update();
+        Time.Step(1f / 60f);
+        Sounds.Update();
+        var playing = Object.FindObjectsOfType<AudioSource>().Where(s => s.isPlaying).Select(s => s.name);
+        Assert.Equal(new[] { "FlatPlayer Kamehameha", "FlatPlayer Music" }, playing.OrderBy(n => n));
+        Sounds.KamehamehaStop();
+        Sounds.StopMusic();
+    }
+
     static Gun GunWith(float length, params (Vector3 at, Vector3 size)[] parts)
     {
         var gun = new GameObject("gun " + length).AddComponent<Gun>();
