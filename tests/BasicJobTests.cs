@@ -106,11 +106,12 @@ public class BasicJobTests
     [Fact]
     public void BoneMenuPage_ChangeAppliesAndIsSaved_AndWithoutBoneLibNothing()
     {
-        var o = Run("wait 3;show bonemenu;bonemenu Presets/Settings/Field_of_view 100;wait 2;show camera;show prefs");
+        var o = Run("wait 3;show bonemenu;bonemenu Presets/Settings/Field_of_view 100;bonemenu Presets/Settings/Movement_addon_(slide_/_dash_/_mantle) false;wait 2;show camera;show prefs");
         Assert.Contains("Presets/", o);
         Assert.Contains("Field of view = 100", o);
         Assert.Equal(100f, After(Line(o, "camera "), "fov"));
         Assert.Contains("FieldOfView = 100.0", o);
+        Assert.Contains("MovementAddon = false", o);
 
         var none = Run("wait 3;show bonemenu", "--no-bonelib");
         Assert.DoesNotContain("BoneMenu", none);

@@ -36,6 +36,17 @@ public class MenuWheelVehicleTests
     }
 
     [Fact]
+    public void GameMenu_PadDPadScrollsWhileTheRigStaysPut_StickMovesTheCursor_APicks()
+    {
+        var o = Run("pad plug;wait 10;pad tap Start;wait 20;pad down Up;wait 30;pad up Up;pad down Down;wait 10;pad up Down;wait 2;show menu;show rig;" +
+                    "pad stick left -0.25 -0.28;wait 42;pad stick left 0 0;wait 60;pad tap A;wait 10");
+        Assert.InRange(After(Line(o, "menu open"), "scroll"), 0.2f, 0.45f);
+        var rig = Line(o, "rig pos");
+        Assert.Contains("rig pos (0.00, 0.00, 0.00) yaw 0.0 crouched False", rig);
+        Assert.Contains("picked Button Spawnables", o);
+    }
+
+    [Fact]
     public void MenuLock_AllowWindowRunsOut()
     {
         // A click on nothing opens a 0.6 s window: the game's close goes through inside it, not after.

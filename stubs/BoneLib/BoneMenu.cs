@@ -2,7 +2,6 @@
 // stand-in lists it and operates elements by path, as a player would in the game's menu.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using UnityEngine;
 
 namespace BoneLib.BoneMenu
@@ -59,13 +58,20 @@ namespace BoneLib.BoneMenu
             Add(new FloatElement(name, color, value, increment, min, max, changed));
         T Add<T>(T e) where T : Element { Elements.Add(e); return e; }
 
-        /// <summary>The element at a path of names separated by '/', below this page.</summary>
+        /// <summary>
+        /// The element at a path of names separated by '/', below this page. A name may hold '/'
+        /// itself, so each element's whole name is matched against the start of the path.
+        /// </summary>
         public Element Find(string path)
         {
-            Element at = this;
-            foreach (var part in path.Split('/', StringSplitOptions.RemoveEmptyEntries))
-                at = (at as Page)?.Elements.FirstOrDefault(e => e.ElementName == part);
-            return at;
+            path = path.Trim('/');
+            if (path.Length == 0) return this;
+            foreach (var e in Elements)
+            {
+                if (path == e.ElementName) return e;
+                if (e is Page p && path.StartsWith(p.ElementName + "/") && p.Find(path.Substring(p.ElementName.Length + 1)) is Element found) return found;
+            }
+            return null;
         }
 
         public override string Show() => ElementName + "/";

@@ -168,7 +168,7 @@ public static class Commands
                 break;
             case "menu":
                 var pm = UIRig.Instance.popUpMenu;
-                Out($"menu open {pm.m_IsActivated} spawnList {pm.SpawnMenuOpen} laser on {World.LaserOn ?? "-"} tip {(pm.cursorEnd.activeInHierarchy ? V(pm.cursorEnd.transform.position) : "-")} " +
+                Out($"menu open {pm.m_IsActivated} spawnList {pm.SpawnMenuOpen} scroll {World.MenuScroll:0.00} laser on {World.LaserOn ?? "-"} tip {(pm.cursorEnd.activeInHierarchy ? V(pm.cursorEnd.transform.position) : "-")} " +
                     $"modCursor {FlatPlayer.Flat.MenuCursor} modMenu {FlatPlayer.Flat.MenuOpen}");
                 break;
             case "gui":

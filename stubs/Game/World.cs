@@ -152,9 +152,13 @@ public static class World
     static float Throttle(Kart k) => k.Driver.rigManager == Rig ? RightRead._Joystick2DAxis_k__BackingField.y : 0f;
 
     static float _turnCd;
+    public static float MenuScroll;
     static void Locomotion(XRController L, XRController R, float dt)
     {
         var stick = L._Joystick2DAxis_k__BackingField;
+        var rs = R._Joystick2DAxis_k__BackingField;
+        // While the pop-up menu is open the sticks' y scrolls it, and the rig stays put.
+        if (UIRig.Instance.popUpMenu.m_IsActivated) { MenuScroll += Mathf.Clamp(stick.y + rs.y, -1f, 1f) * dt; stick = rs = Vector2.zero; }
         float speed = L._JoystickButton_k__BackingField ? 4.5f : 2f;
         if (Crouched) speed *= 0.5f;
         var want = Space.rotation * new Vector3(stick.x, 0, stick.y) * speed;
@@ -167,7 +171,6 @@ public static class World
         if (R._AButtonDown_k__BackingField && grounded) Pelvis.velocity += Vector3.up * 4f;
 
         // Turning: smooth, or in steps when the rig snap turns.
-        var rs = R._Joystick2DAxis_k__BackingField;
         float turn = 0f;
         if (Ocr.degreesPerSnap > 0f)
         {
@@ -229,6 +232,7 @@ public static class World
         if (m.m_IsActivated) { m.Deactivate(); return; }
         m.Activate();
         m.gameObject.SetActive(true);
+        MenuScroll = 0f;
         // The menu opens 0.6 m ahead of the head, facing it.
         var head = Ocr.headset;
         var fwd = Vector3.ProjectOnPlane(head.forward, Vector3.up).normalized;
