@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using Xunit;
 using static Tests.Play;
 
@@ -10,8 +9,6 @@ public class HandsJobTests
 {
     // From the start, the pistol on the table is 17.7 degrees right and 26.6 degrees down.
     const string TakePistol = "wait 10;mouse 221 333;wait 5;key tap F;wait 60;mouse -221 -333;wait 30;";
-
-    static string[] Lines(string o, string prefix) => o.Split('\n').Where(l => l.StartsWith(prefix)).ToArray();
 
     [Fact]
     public void RightHandAndGuns_HipAndSights_TriggerFires_AnimationsAddSwayAndKickOnlyWhenOn()

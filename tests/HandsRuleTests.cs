@@ -1,4 +1,3 @@
-using System.Linq;
 using Xunit;
 using static Tests.Play;
 
@@ -21,7 +20,7 @@ public class HandsRuleTests
     public void EmptyRightHand_StaysAtTheSideWhileWalkingSprintingAndTurning_AndStillEases()
     {
         var o = Run("wait 30;show devices;key down W;wait 60;show devices;key down LShift;wait 2;show devices;wait 60;show devices;mouse 800 0;wait 3;show devices");
-        var right = o.Split('\n').Where(l => l.StartsWith("right read")).ToArray();
+        var right = Lines(o, "right read");
         // In the tracking space the hand keeps beside the body instead of trailing behind it.
         foreach (var l in right) Assert.InRange(Vec(l, "pos").z, -0.1f, 0.25f);
         // Two frames into the sprint the hand is still on its way to the sprinting pose.

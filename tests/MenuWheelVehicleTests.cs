@@ -17,7 +17,7 @@ public class MenuWheelVehicleTests
     {
         var o = Run(OpenAndPoint + "show menu;key down PgUp;wait 3;show devices;key up PgUp;menu close;wait 2;show menu;key tap LMB;wait 10;show menu;" +
                     "key tap Tab;wait 20;key tap B;wait 20;show menu;key tap Tab;wait 20;key tap Esc;wait 20;show menu;key tap Esc;wait 3");
-        var menus = o.Split('\n').Where(l => l.StartsWith("menu open")).ToArray();
+        var menus = Lines(o, "menu open");
         Assert.Contains("laser on Button Spawnables", menus[0]);
         // Page up scrolls the menu through both sticks.
         Assert.Equal(1f, Vec(Line(o, "right read"), "stick").y);
@@ -51,7 +51,7 @@ public class MenuWheelVehicleTests
     {
         // A click on nothing opens a 0.6 s window: the game's close goes through inside it, not after.
         var o = Run("wait 10;key tap Tab;wait 20;mouse 400 0;wait 30;key tap LMB;wait 60;menu close;wait 2;show menu;key tap LMB;wait 10;menu close;wait 2;show menu");
-        var menus = o.Split('\n').Where(l => l.StartsWith("menu open")).ToArray();
+        var menus = Lines(o, "menu open");
         Assert.Contains("menu open True", menus[0]);
         Assert.Contains("menu open False", menus[1]);
     }
@@ -64,7 +64,7 @@ public class MenuWheelVehicleTests
         Assert.Contains("\"1 Pistol\"", o);
         Assert.Contains("wheel: holster 1", o);
         Assert.Contains("wheel: nothing picked", o);
-        Assert.All(o.Split('\n').Where(l => l.StartsWith("Hand (right)")), l => Assert.EndsWith("holds Pistol", l));
+        Assert.All(Lines(o, "Hand (right)"), l => Assert.EndsWith("holds Pistol", l));
     }
 
     [Fact]

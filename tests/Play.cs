@@ -40,6 +40,9 @@ public static class Play
     public static string Line(string output, string prefix) =>
         output.Split('\n').Select(l => l.TrimEnd('\r')).LastOrDefault(l => l.StartsWith(prefix)) ?? throw new Exception($"no '{prefix}' line in:\n{output}");
 
+    /// <summary>Every line that starts with the prefix, in order.</summary>
+    public static string[] Lines(string output, string prefix) => output.Split('\n').Where(l => l.StartsWith(prefix)).ToArray();
+
     /// <summary>The number after a word in a line: "fov 90.0" gives 90.</summary>
     public static float After(string line, string word)
     {

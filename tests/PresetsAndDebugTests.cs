@@ -46,7 +46,7 @@ public class PresetsAndDebugTests
         Assert.Equal(3, o.Split('\n').Count(l => l.StartsWith("[game] spawned Null Body")));
         Assert.Contains("nearby:", o);
         Assert.Contains("[FlatPlayer] idle pel", o);
-        var rigs = o.Split('\n').Where(l => l.StartsWith("rig pos")).ToArray();
+        var rigs = Lines(o, "rig pos");
         Assert.Contains("gravity False", rigs[0]);
         Assert.Contains("gravity True", rigs[1]);
         Assert.Contains("health 0/100", rigs[2]);
