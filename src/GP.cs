@@ -45,9 +45,9 @@ public static class GP
         if (_frame == Time.frameCount) return;
         _frame = Time.frameCount;
         _prev = _now; _pLT = LT; _pRT = RT;
-        _now = 0; LStick = RStick = Vector2.zero; LT = RT = 0f;
-        // Out of focus, raw state is zeroed so buttons held before losing focus don't stay held.
-        if (!focused || !Prefs.Controller.Value) { _rawPrev = _rawNow; _rawNow = 0; RawRT = 0f; Combo = false; }
+        _now = 0; LStick = RStick = DPad = Vector2.zero; LT = RT = 0f;
+        // Raw state is zeroed too, so buttons held before losing focus or the pad don't stay held.
+        _rawPrev = _rawNow; _rawNow = 0; RawRT = 0f; Combo = false;
         if (!Prefs.Controller.Value) { Connected = false; return; }
         if (_dllMissing) return;
 
@@ -78,7 +78,7 @@ public static class GP
         // Clears the four d-pad bits after DPad is built, so DPad still sees them.
         if (DriveMask) _now = (ushort)(_now & ~0b1111);
         // Raw copies are taken before the combo mask, so RawHeld still sees masked buttons.
-        _rawPrev = _rawNow; _rawNow = _now; RawRT = RT;
+        _rawNow = _now; RawRT = RT;
 
         Combo = ComboEnabled;
         if (Combo)

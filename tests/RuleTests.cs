@@ -67,7 +67,7 @@ public class RuleTests
     }
 
     [Fact]
-    public void GP_DeadzoneRescales_PressedIsAnEdge_DriveMaskKeepsDPad()
+    public void GP_DeadzoneRescales_PressedIsAnEdge_DriveMaskKeepsDPad_LostFocusOrPadReleases()
     {
         Native.stub_focus(1);
         Native.stub_pad_plug(1);
@@ -90,10 +90,22 @@ public class RuleTests
         Assert.False(GP.Held(GP.Right));
         Assert.Equal(1f, GP.DPad.x);
         GP.DriveMask = false;
-        Native.stub_pad_buttons(0); Native.stub_pad_sticks(0, 0, 0, 0); Native.stub_pad_triggers(0, 0);
+
+        // A d-pad held while focus or the pad goes reads released.
+        Native.stub_pad_buttons(GP.Up | GP.Left);
+        Frame();
+        Native.stub_focus(0);
+        Frame();
+        Assert.Equal(Vector2.zero, GP.DPad);
+        Native.stub_focus(1);
+        Frame();
+        Assert.True(GP.RawHeld(GP.Left));
         Native.stub_pad_plug(-1);
         Frame();
         Assert.False(GP.Connected);
+        Assert.Equal(Vector2.zero, GP.DPad);
+        Assert.False(GP.RawHeld(GP.Left));
+        Native.stub_pad_buttons(0); Native.stub_pad_sticks(0, 0, 0, 0); Native.stub_pad_triggers(0, 0);
     }
 
     [Fact]
