@@ -968,11 +968,13 @@ namespace FlatPlayer
             // _meleeHitDone is reset only by StartMelee, so each attack hits once.
             if (_meleeHitDone) return;
             _meleeHitDone = true;
+            // A body with several colliders is hit once.
+            var seen = new HashSet<nint>();
             foreach (var hit in Physics.SphereCastAll(eye, 0.25f, fwd, 1.6f, ~0, QueryTriggerInteraction.Ignore))
             {
                 if (hit.collider == null || IsPlayer(hit.collider)) continue;
                 var rb = hit.rigidbody;
-                if (rb == null || rb.isKinematic) continue;
+                if (rb == null || rb.isKinematic || !seen.Add(rb.Pointer)) continue;
                 // Strength is 1 for a swing, 0.85 for a bash and 0.6 for a punch; kinematic bodies
                 // are skipped.
                 rb.AddForceAtPosition(fwd * Prefs.MeleeForce.Value * strength * Goku.MeleeMult, hit.point, ForceMode.Impulse);

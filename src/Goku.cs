@@ -53,7 +53,7 @@ public static class Goku
         SetFlying(false);
         _charging = false;
         _beamT = 0f;
-        foreach (var b in _blasts) if (b.go != null) UnityEngine.Object.Destroy(b.go);
+        foreach (var b in _blasts) Fx.Kill(ref b.go);
         _blasts.Clear();
         Fx.Kill(ref _chargeBall);
         Fx.Kill(ref _beam);
@@ -71,10 +71,12 @@ public static class Goku
         // and no "Landing" message shows.
         _flying = false;
         _restore.Clear();
-        _aura = null;
-        _beamCore = null;
-        _beam = null;
-        _chargeBall = null;
+        // The shapes survive the load, so they are destroyed here rather than left glowing.
+        Fx.Kill(ref _aura);
+        Fx.Kill(ref _beamCore);
+        Fx.Kill(ref _beam);
+        Fx.Kill(ref _chargeBall);
+        foreach (var b in _blasts) Fx.Kill(ref b.go);
         _blasts.Clear();
     }
 
@@ -558,9 +560,10 @@ public static class Goku
                 if (tgt != null) b.vel = UnityEngine.Vector3.RotateTowards(b.vel, ((Vector3)tgt - b.pos).normalized * b.vel.magnitude, dt * 6f, 0f);
             }
             Vector3 next = b.pos + b.vel * dt;
-            bool hit = false; Vector3 at = next;
+            bool hit = false; Vector3 at = next; float near = float.MaxValue;
+            // RaycastAll is unordered, so the nearest hit is kept.
             foreach (var h in UnityEngine.Physics.RaycastAll(b.pos, b.vel.normalized, (b.pos - next).magnitude, -1, QueryTriggerInteraction.Ignore))
-                if (h.collider != null && !Flat.IsPlayer(h.collider)) { hit = true; at = h.point; break; }
+                if (h.collider != null && !Flat.IsPlayer(h.collider) && h.distance < near) { hit = true; at = h.point; near = h.distance; }
             b.pos = next;
             b.life -= dt;
             if (b.go != null) b.go.transform.position = b.pos;
@@ -568,7 +571,7 @@ public static class Goku
             {
                 // Only a real hit explodes; a blast that expires just disappears.
                 if (hit) Explode(at, b.vel.normalized, b.power);
-                if (b.go != null) UnityEngine.Object.Destroy(b.go);
+                Fx.Kill(ref b.go);
                 _blasts.RemoveAt(i);
             }
         }

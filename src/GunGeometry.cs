@@ -14,20 +14,20 @@ namespace FlatPlayer
         public float SightHeight;  // sight height above the barrel line
 
         /// <summary>
-        /// Keyed by the native object pointer, so each gun object is measured once. Entries are
-        /// never removed.
+        /// Keyed by the instance ID, which is never reused, so each gun object is measured once
+        /// and a new gun at a freed address is measured afresh. Entries are never removed.
         /// </summary>
-        static readonly Dictionary<System.IntPtr, GunGeometry> _cache = new Dictionary<System.IntPtr, GunGeometry>();
+        static readonly Dictionary<int, GunGeometry> _cache = new Dictionary<int, GunGeometry>();
 
         public static GunGeometry Of(Gun gun)
         {
             // A null gun gives zero length and zero sight height and is not cached.
             if (gun == null) return default;
             GunGeometry g;
-            if (_cache.TryGetValue(gun.Pointer, out g)) return g;
+            if (_cache.TryGetValue(gun.GetInstanceID(), out g)) return g;
             g = Measure(gun);
             // A gun without a fire point measures as default, and that zero result is cached too.
-            _cache[gun.Pointer] = g;
+            _cache[gun.GetInstanceID()] = g;
             Log.Msg($"[FlatPlayer] {gun.name}: length {g.Length:0.00} m, sights {g.SightHeight * 100f:0.0} cm above the bore");
 
             // Verbose only: the trigger grip and every grip of the weapon in the muzzle's frame.

@@ -106,8 +106,9 @@ public static class Slots
     /// </summary>
     private static void NoCollide(InventorySlotReceiver from, Hand hand)
     {
-        // Undo whatever the last call allowed through first.
-        RestoreCollisions();
+        // Undo whatever the last call allowed through first, once its time is up; an item just
+        // let go keeps its pairs for their full time.
+        if (_ignoreT <= 0f) RestoreCollisions();
         try
         {
             // Every collider of the item being drawn.
@@ -146,8 +147,8 @@ public static class Slots
                     _ignored.Add((a, b));
                 }
             }
-            // Set rather than raised, since the restore above already dropped any earlier pairs.
-            _ignoreT = 1f;
+            // Raised, not set, so pairs still running keep their time.
+            _ignoreT = Mathf.Max(_ignoreT, 1f);
         }
         catch (System.Exception e) { Log.Once("no collide", e); }
     }

@@ -69,6 +69,9 @@ namespace FlatPlayer
 
         public static void Kill(ref GameObject go)
         {
+            // The material was made for this shape alone, so it goes with it.
+            var r = go != null ? go.GetComponent<Renderer>() : null;
+            if (r != null) Object.Destroy(r.sharedMaterial);
             if (go != null) Object.Destroy(go);
             go = null;
         }
@@ -97,7 +100,7 @@ namespace FlatPlayer
             transform.localScale = Vector3.one * size * Mathf.Lerp(0.3f, 1.6f, _t);
             var li = GetComponent<Light>();
             if (li != null) li.intensity = 8f * (1f - _t);
-            if (_t >= 1f) Object.Destroy(gameObject);
+            if (_t >= 1f) { Object.Destroy(GetComponent<Renderer>().sharedMaterial); Object.Destroy(gameObject); }
         }
     }
 }
