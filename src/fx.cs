@@ -69,10 +69,13 @@ namespace FlatPlayer
 
         public static void Kill(ref GameObject go)
         {
-            // The material was made for this shape alone, so it goes with it.
-            var r = go != null ? go.GetComponent<Renderer>() : null;
-            if (r != null) Object.Destroy(r.sharedMaterial);
-            if (go != null) Object.Destroy(go);
+            if (go != null)
+            {
+                // The material was made for this shape alone, so it goes with it.
+                var r = go.GetComponent<Renderer>();
+                if (r != null) Object.Destroy(r.sharedMaterial);
+                Object.Destroy(go);
+            }
             go = null;
         }
 
@@ -100,7 +103,7 @@ namespace FlatPlayer
             transform.localScale = Vector3.one * size * Mathf.Lerp(0.3f, 1.6f, _t);
             var li = GetComponent<Light>();
             if (li != null) li.intensity = 8f * (1f - _t);
-            if (_t >= 1f) { Object.Destroy(GetComponent<Renderer>().sharedMaterial); Object.Destroy(gameObject); }
+            if (_t >= 1f) { var go = gameObject; Fx.Kill(ref go); }
         }
     }
 }
