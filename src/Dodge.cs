@@ -33,7 +33,7 @@ namespace FlatPlayer
         /// dodge leaves the player Tired.
         /// </summary>
         public const float MaxStamina = 100f, Cost = 12f;
-        public static float Stamina = 100f;
+        public static float Stamina = MaxStamina;
         /// <summary>
         /// Starts above 1 s, so regeneration is active from the start.
         /// </summary>

@@ -196,15 +196,15 @@ namespace FlatPlayer
 
             if (Prefs.ToggleCrouch.Value)
             {
-                if (K.Down('C') || GP.Pressed(2)) _crouch = !_crouch;
+                if (K.Down('C') || GP.Pressed(GP.Down)) _crouch = !_crouch;
             }
             else
-                _crouch = K.Held('C') || GP.Held(2);
+                _crouch = K.Held('C') || GP.Held(GP.Down);
             // A second key crouches while held, on top of the toggle or hold state.
-            bool crouching = _crouch || K.Held(162);
+            bool crouching = _crouch || K.Held(K.Ctrl);
             // The input that presses A on the right controller also clears a toggled crouch.
-            if (K.Down(32) || GP.Pressed(4096)) _crouch = false;
-            if (GP.Pressed(64)) _padSprint = !_padSprint;
+            if (K.Down(K.Space) || GP.Pressed(GP.A)) _crouch = false;
+            if (GP.Pressed(GP.LS)) _padSprint = !_padSprint;
             // Pad sprint ends once the left stick falls under 0.3 and W is not held.
             if (GP.LStick.magnitude < 0.3f && !K.Held('W')) _padSprint = false;
             if (Prefs.ToggleAds.Value)
@@ -271,11 +271,11 @@ namespace FlatPlayer
                 L.Stick = new Vector2(world.x, world.z);
                 // ADS and firing cancel sprint.
                 bool trig = K.Lmb || GP.RT > 0.5f;
-                L.StickClick = (K.Held(160) || _padSprint) &&
+                L.StickClick = (K.Held(K.Shift) || _padSprint) &&
                                move.y > 0.1f && !crouching && !_ads && !trig;
                 if (_ads || trig) _padSprint = false;
                 _sprintInput = L.StickClick;
-                R.A = K.Held(32) || GP.Held(4096);
+                R.A = K.Held(K.Space) || GP.Held(GP.A);
                 // A crouch change pushes the right stick for 0.8 s: down to crouch, up to stand.
                 if (crouching != _wasCrouch) { _crouchPush = 0.8f; _wasCrouch = crouching; }
                 if (_crouchPush > 0f)
@@ -325,19 +325,19 @@ namespace FlatPlayer
                     try
                     {
                         // down needs the press as an event.
-                        bool r_down = K.Down('C') || K.Down(162) || GP.Pressed(2);
+                        bool r_down = K.Down('C') || K.Down(K.Ctrl) || GP.Pressed(GP.Down);
                         // AltDash comes first so it runs every frame and keeps its hold timers; &&
                         // binds tighter than ||, so only the pad press needs last frame's sprint.
-                        bool r_jump = AltDash(dt) || GP.Pressed(8192) && wasSprint;
+                        bool r_jump = AltDash(dt) || GP.Pressed(GP.B) && wasSprint;
                         Movement.Update(Rig, dt,
                             Quaternion.Euler(0, _yaw, 0) * new Vector3(move.x, 0, move.y),
                             Quaternion.Euler(0, _yaw, 0) * Vector3.forward,
                             wasSprint, r_down,
-                            r_jump, K.Held(32) || GP.Held(4096));
+                            r_jump, K.Held(K.Space) || GP.Held(GP.A));
                         AntiFling.Update(Rig, dt);
                         // Plant the feet while there is no movement input.
-                        bool resist = move.sqrMagnitude < 0.01f && !K.Held(32) &&
-                            !GP.Held(4096) && !Goku.Flying && !Movement.Sliding && Movement.SincePush > 1f;
+                        bool resist = move.sqrMagnitude < 0.01f && !K.Held(K.Space) &&
+                            !GP.Held(GP.A) && !Goku.Flying && !Movement.Sliding && Movement.SincePush > 1f;
                         Plant.Update(Rig, dt, resist);
                         var rb = Rig.physicsRig?.m_pelvis?.GetComponent<Rigidbody>();
                         // Feeds the head drift next frame: feet planted, and the pelvis under 2
@@ -364,8 +364,8 @@ namespace FlatPlayer
             else
             {
                 // Any click acts as both triggers while a menu is up.
-                R.Trigger = L.Trigger = K.Lmb || GP.Held(4096) || GP.RT > 0.5f ? 1f : 0f;
-                float scr = K.Scroll + (GP.Held(1) ? 1f : 0f) - (GP.Held(2) ? 1f : 0f);
+                R.Trigger = L.Trigger = K.Lmb || GP.Held(GP.A) || GP.RT > 0.5f ? 1f : 0f;
+                float scr = K.Scroll + (GP.Held(GP.Up) ? 1f : 0f) - (GP.Held(GP.Down) ? 1f : 0f);
                 if (Mathf.Abs(scr) > 0.01f) L.Stick = R.Stick = new Vector2(0f, Mathf.Clamp(scr, -1f, 1f));
                 // The sticks move the menu cursor.
                 Vector2 pad = GP.LStick + GP.RStick;
@@ -386,9 +386,9 @@ namespace FlatPlayer
             }
 
             // B on the right controller. A tap is held for at least half a second so the game sees it.
-            if (K.RawDown('B') || GP.RawPressed(4)) _bMin = 0.5f;
+            if (K.RawDown('B') || GP.RawPressed(GP.Left)) _bMin = 0.5f;
             if (_bMin > 0) _bMin -= dt;
-            bool bp = K.RawHeld('B') || GP.RawHeld(4) || _bMin > 0f;
+            bool bp = K.RawHeld('B') || GP.RawHeld(GP.Left) || _bMin > 0f;
             if (!bp) _bBlock = false;
             if (bp && !_bBlock && _menu) _bLatch = true;
             if (!_menu) _bLatch = false;
@@ -447,7 +447,7 @@ namespace FlatPlayer
                 _altT = 0.0001f;
             }
             // Never fires while held; Tab or a hold over 0.35 s disarms it.
-            if (held) { _altT += dt; if (K.RawHeld(9) || _altT > 0.35f) _altArmed = false; return false; }
+            if (held) { _altT += dt; if (K.RawHeld(K.Tab) || _altT > 0.35f) _altArmed = false; return false; }
             // Fires only on the release frame of an armed tap.
             bool fire = _altArmed && _altT > 0f;
             _altArmed = false; _altT = 0f;
@@ -631,8 +631,8 @@ namespace FlatPlayer
                 : new Quaternion(q.x / m, q.y / m, q.z / m, q.w / m);
         }
 
-        static bool InteractDown => K.Down('E') || GP.Pressed(8192);
-        static bool InteractHeld => K.Held('E') || GP.Held(8192);
+        static bool InteractDown => K.Down('E') || GP.Pressed(GP.B);
+        static bool InteractHeld => K.Held('E') || GP.Held(GP.B);
 
         /// <summary>
         /// How far the held body has turned relative to the hand since the reference
@@ -853,7 +853,7 @@ namespace FlatPlayer
             Vector3 fwd = lookW * Vector3.forward;
             Vector3 up = lookW * Vector3.up;
             var flatW = root.rotation * Quaternion.Euler(0, _headYaw, 0);
-            bool padReach = GP.Pressed(256) && !Goku.Active;
+            bool padReach = GP.Pressed(GP.LB) && !Goku.Active;
             // Interact tries a vehicle seat first; when that takes it, the hand does not reach.
             if (InteractDown && !padReach && Vehicles.TryInteract(Rig, eye, fwd))
                 _reaching = false;
@@ -872,7 +872,7 @@ namespace FlatPlayer
                         _lReachPoint = hit.point;
                 }
             }
-            if (!InteractHeld && !GP.Held(256)) _reaching = false;
+            if (!InteractHeld && !GP.Held(GP.LB)) _reaching = false;
             bool reaching = _reaching;
             _lReach = Mathf.MoveTowards(_lReach, reaching ? 1f : 0f, dt * 6f);
             SidePose(false, eye, flatW, out var sidePos, out var sideRot);
@@ -1099,10 +1099,10 @@ namespace FlatPlayer
                 try { Rig.health.TAKEDAMAGE(10000f); Log.Msg("[FlatPlayer] test: killed player"); }
                 catch (System.Exception e) { Log.Msg("[FlatPlayer] kill failed " + e.Message); }
             }
-            if (K.Down(9) || GP.Pressed(16)) ToggleMenu();
+            if (K.Down(K.Tab) || GP.Pressed(GP.Start)) ToggleMenu();
             // Tick has already run this frame, so the press has been sent once; the block below
             // then suppresses B until release so the same press does not act again.
-            if (GP.RawPressed(4) || K.RawDown('B'))
+            if (GP.RawPressed(GP.Left) || K.RawDown('B'))
             {
                 if (_menu && Menu != null && Menu.m_IsActivated)
                 {
@@ -1126,9 +1126,9 @@ namespace FlatPlayer
                     catch (System.Exception e) { Log.Once("spawn list", e); }
                 }
             }
-            bool padEsc = _menu && GP.Pressed(8192);
-            if (_menu) { if (K.LmbDown || GP.Pressed(4096) || GP.RTPressed) MenuLock.Allow(0.6f); }
-            if (K.Down(27) || GP.Pressed(32) || padEsc)
+            bool padEsc = _menu && GP.Pressed(GP.B);
+            if (_menu) { if (K.LmbDown || GP.Pressed(GP.A) || GP.RTPressed) MenuLock.Allow(0.6f); }
+            if (K.Down(K.Esc) || GP.Pressed(GP.Back) || padEsc)
             {
                 // Close the real menu if it is the one up, otherwise toggle pointer mode.
                 var m = Menu;
@@ -1138,7 +1138,7 @@ namespace FlatPlayer
             }
 
             // Vehicle seats in view.
-            if (!_menu && _cam != null && (K.RawDown('E') || (Goku.Active ? GP.RawPressed(32768) : GP.Pressed(8192))))
+            if (!_menu && _cam != null && (K.RawDown('E') || (Goku.Active ? GP.RawPressed(GP.Y) : GP.Pressed(GP.B))))
             {
                 if (Vehicles.TryInteract(Rig, _cam.transform.position, _cam.transform.forward))
                     Vehicles.Consumed = Time.frameCount;
@@ -1150,16 +1150,16 @@ namespace FlatPlayer
             if (Wheel.Update(Rig, ref _holdR, ref _grabWait)) return;
 
             SpawnGunGiver.Update(Rig, ref _holdR, ref _grabWait);
-            if (K.Down('T') || GP.Pressed(1)) SpawnGunGiver.Give(Rig, ref _holdR, ref _grabWait);
+            if (K.Down('T') || GP.Pressed(GP.Up)) SpawnGunGiver.Give(Rig, ref _holdR, ref _grabWait);
 
-            if (GP.Pressed(16384)) Reload();
-            if (GP.Pressed(32768)) { ReleaseLeftFromGun(); Slots.Next(Rig, ref _holdR, ref _grabWait); }
-            if (GP.Pressed(8)) Drop();
+            if (GP.Pressed(GP.X)) Reload();
+            if (GP.Pressed(GP.Y)) { ReleaseLeftFromGun(); Slots.Next(Rig, ref _holdR, ref _grabWait); }
+            if (GP.Pressed(GP.Right)) Drop();
             // Holding drop frees both hands.
-            if (K.Held('G') || GP.Held(8))
+            if (K.Held('G') || GP.Held(GP.Right))
             { if (_dropHoldT >= 0f && (_dropHoldT += Time.unscaledDeltaTime) > 0.6f) { _dropHoldT = -1; ForceFreeHands(); } }
             else _dropHoldT = 0f;
-            if (GP.Pressed(128)) StartMelee();
+            if (GP.Pressed(GP.RS)) StartMelee();
             if (Build.DebugTools && K.Down(117)) TestLoadout.Give(Rig);
             if (Build.DebugTools && K.RawDown(119)) TestEnemies.Spawn(Rig, _yaw);
             if (Build.DebugTools && K.RawDown(115)) TestEnemies.SpawnCar(Rig, _yaw);

@@ -212,9 +212,9 @@ public static class Goku
             if (_blastCd <= 0f) { _blastCd = Form == Form.Base ? BlastPose : 0.14f; KiBlast(rig, eye, fwd); }
         }
 
-        UpdatePunch(eye, fwd, dt, K.RawHeld(0x01) || GP.RawHeld(GamepadButton.RightShoulder));
+        UpdatePunch(eye, fwd, dt, K.RawHeld(K.LMB) || GP.RawHeld(GamepadButton.RightShoulder));
 
-        bool wantBeam = K.Held('K') || K.RawHeld(0x02) || GP.RawRT > 0.5f;
+        bool wantBeam = K.Held('K') || K.RawHeld(K.RMB) || GP.RawRT > 0.5f;
         // A new charge can't begin until the previous beam's time has run out.
         if (wantBeam && _beamT <= 0f)
         {
@@ -684,7 +684,7 @@ public static class Goku
 
         // Up and down: jump to go up, left Ctrl or d-pad down to go down
         float vert = (K.Held(' ') || (GP.RawHeld(GamepadButton.A) && !GP.RawHeld(GamepadButton.LeftShoulder)) ? 1f : 0f)
-                   - (K.Held(0xA2) || GP.RawHeld(GamepadButton.DPadDown) ? 1f : 0f);
+                   - (K.Held(K.Ctrl) || GP.RawHeld(GamepadButton.DPadDown) ? 1f : 0f);
 
         // Vertical speed is 60% of FlySpeed, for example 6 m/s in base form.
         var want = (fwd * move.y + right * move.x) * FlySpeed + UnityEngine.Vector3.up * vert * FlySpeed * 0.6f;
@@ -761,7 +761,7 @@ public static class Goku
         {
             float w = 260, x = 16f, y = UnityEngine.Screen.height - 176;
             // Stamina is read on a 0 to 100 scale for the bar width.
-            float f = Dodge.Stamina / 100f;
+            float f = Dodge.Stamina / Dodge.MaxStamina;
             bool tired = Dodge.Tired;
             // Blinks at 2 Hz, showing for 0.25 s and then hiding for 0.25 s.
             bool blink = tired && UnityEngine.Time.unscaledTime * 4f % 2f < 1f;
