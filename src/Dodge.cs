@@ -79,7 +79,7 @@ namespace FlatPlayer
                 catch { }
                 // Motion is judged relative to the player's own.
                 Vector3 plv = Vector3.zero;
-                try { var bp = ((Rig)rig.physicsRig).m_chest.GetComponent<Rigidbody>(); if (bp != null) plv = bp.velocity; }
+                try { var bp = rig.physicsRig.m_chest.GetComponent<Rigidbody>(); if (bp != null) plv = bp.velocity; }
                 catch { }
                 _seen.Clear();
                 // 3 m radius, all layers, trigger colliders ignored.
@@ -167,8 +167,7 @@ namespace FlatPlayer
             AntiFling.Cancel();
             Movement.SincePush = 0f;             // a deliberate dodge is a deliberate push, not a fling
             // Every rig body gets the same sideways velocity change.
-            var dbodies = AntiFling.Bodies(Flat.Rig);
-            foreach (var rb in dbodies)
+            foreach (var rb in AntiFling.Bodies(Flat.Rig))
                 if (rb != null) rb.AddForce(side * 7f, ForceMode.VelocityChange);
             try { if (chest != null) PalletFx.Spawn("Burst Silver", chest.position, Quaternion.LookRotation(side), 0.8f); } catch { }
             Log.Msg($"[FlatPlayer] Ultra Instinct dodge (stamina {Stamina:0})");

@@ -525,7 +525,7 @@ namespace FlatPlayer
             var camT = _cam != null ? _cam.transform : null;
             Vector3 V(Transform t) => (t == null || camT == null) ? Vector3.zero : camT.InverseTransformPoint(t.position);
             Vector3 cmdv = (sp != null && camT != null) ? camT.InverseTransformPoint(sp.TransformPoint(Devices.Right.Pos)) : Vector3.zero;
-            Log.Msg($"[FlatPlayer] diag   R(view) cmd {cmdv} ctrlT {V(((ControllerRig)_ocr).rightController?.transform)} remap {V(Rig.remapHeptaRig?.m_handRt)} virt {V(Rig.virtualHeptaRig?.m_handRt)} phys {V(Rig.physicsRig?.rightHand?.transform)} physRigHand {V(Rig.physicsRig?.m_handRt)} " +
+            Log.Msg($"[FlatPlayer] diag   R(view) cmd {cmdv} ctrlT {V(_ocr.rightController?.transform)} remap {V(Rig.remapHeptaRig?.m_handRt)} virt {V(Rig.virtualHeptaRig?.m_handRt)} phys {V(Rig.physicsRig?.rightHand?.transform)} physRigHand {V(Rig.physicsRig?.m_handRt)} " +
                       $"| rot cmd/remap {Quaternion.Angle(sp != null ? sp.rotation * Devices.Right.Rot : Quaternion.identity, Rig.remapHeptaRig?.m_handRt != null ? Rig.remapHeptaRig.m_handRt.rotation : Quaternion.identity):0} remap/phys {(Rig.remapHeptaRig?.m_handRt != null && Rig.physicsRig?.rightHand != null ? (Quaternion.Inverse(Rig.remapHeptaRig.m_handRt.rotation) * Rig.physicsRig.rightHand.transform.rotation).eulerAngles.ToString() : "-")} " +
                       $"virt/phys {((Rig.virtualHeptaRig?.m_handRt != null && Rig.physicsRig?.rightHand != null) ? Quaternion.Angle(Rig.virtualHeptaRig.m_handRt.rotation, Rig.physicsRig.rightHand.transform.rotation).ToString("0") : "-")}");
             if (_rightGun != null && _cam != null)
@@ -873,15 +873,14 @@ namespace FlatPlayer
                 }
             }
             if (!InteractHeld && !GP.Held(GP.LB)) _reaching = false;
-            bool reaching = _reaching;
-            _lReach = Mathf.MoveTowards(_lReach, reaching ? 1f : 0f, dt * 6f);
+            _lReach = Mathf.MoveTowards(_lReach, _reaching ? 1f : 0f, dt * 6f);
             SidePose(false, eye, flatW, out var sidePos, out var sideRot);
             var reachPos = _lReachPoint - fwd * 0.08f;
             var reachRot = Quaternion.LookRotation(fwd, up) * Quaternion.Euler(0, 0, 90f);
             var pos = Vector3.Lerp(sidePos, reachPos, Smooth(_lReach));
             var rot = Quaternion.Slerp(sideRot, reachRot, Smooth(_lReach));
             // The foregrip is taken only once the reach has fully retracted (under 5%).
-            if (!reaching && _lReach < 0.05f && TwoHand(L, root, dt)) return;
+            if (!_reaching && _lReach < 0.05f && TwoHand(L, root, dt)) return;
             // Reset so the next two-handed hold blends in from the hand's pose again.
             _foreBlend = 0f;
             SetHand(L, Rig.physicsRig?.leftHand, root, pos, rot, dt, true, _lReach < 0.5f ? 0.2f : 0f);
@@ -890,9 +889,9 @@ namespace FlatPlayer
             if (lh != null && lh.HasAttachedObject()) near = true;
             // The hand closes only past 85% of the reach and near the point (30 cm) or already
             // holding.
-            L.Grip = reaching && _lReach > 0.85f && near ? 1f : 0f;
+            L.Grip = _reaching && _lReach > 0.85f && near ? 1f : 0f;
             // Never keep hold of another player's item once the reach ends.
-            if (!reaching && lh != null && lh.HasAttachedObject() && OtherPlayer(lh.m_CurrentAttachedGO))
+            if (!_reaching && lh != null && lh.HasAttachedObject() && OtherPlayer(lh.m_CurrentAttachedGO))
             {
                 try
                 {

@@ -351,7 +351,7 @@ public static class Goku
 
         UnityEngine.Vector3 center = _charging
             ? eye + right * 0.2f - up * 0.45f + fwd * 0.12f
-            : eye - up * BlastPose + fwd * 0.5f;
+            : eye - up * 0.22f + fwd * 0.5f;
         // UpdateChargeBall reads _handsAt. While it is still zero, the ball sits 0.4 m in front of
         // the eye instead.
         _handsAt = center;
@@ -526,7 +526,6 @@ public static class Goku
 
     static void KiBlast(RigManager rig, UnityEngine.Vector3 eye, UnityEngine.Vector3 fwd)
     {
-        _ = rig.physicsRig?.rightHand;
         _blastLeft = !_blastLeft;
         _blastPoseT = BlastPose;
         var side = UnityEngine.Vector3.Cross(UnityEngine.Vector3.up, fwd).normalized * (_blastLeft ? -1f : 1f);
@@ -696,8 +695,7 @@ public static class Goku
         {
             // A trail puff spawns every 0.35 s while moving.
             _trailT = 0.35f;
-            var prig = rig.physicsRig;
-            var pelvis = (prig as Rig)?.m_pelvis;
+            var pelvis = rig.physicsRig?.m_pelvis;
             if (pelvis != null)
                 PalletFx.Spawn("Aura " + FxName, pelvis.position - UnityEngine.Vector3.up * 0.6f, Quaternion.identity, 1.6f);
         }
@@ -725,7 +723,7 @@ public static class Goku
     static void UpdateAura(RigManager rig, float dt)
     {
         bool on = Form != Form.Base || _flying;
-        var pelvis = (rig.physicsRig as Rig)?.m_pelvis;
+        var pelvis = rig.physicsRig?.m_pelvis;
         if (!on || pelvis == null) { Fx.Kill(ref _aura); return; }
         if (_aura == null)
         {

@@ -64,7 +64,7 @@ namespace FlatPlayer
 
             Vector3 cPos;
             Quaternion cRot;
-            var ctrl = left ? ((ControllerRig)_ocr).leftController : ((ControllerRig)_ocr).rightController;
+            var ctrl = left ? _ocr.leftController : _ocr.rightController;
             var target = left ? Rig.remapHeptaRig?.m_handLf : Rig.remapHeptaRig?.m_handRt;
             if (Prefs.ExactHands.Value && ctrl != null && target != null)
             {
