@@ -69,12 +69,12 @@ namespace FlatPlayer
                 // The sphere is scanned 20 times a second rather than every frame.
                 _scanT = 0.05f;
                 // Whatever the hands hold is not a threat.
-                Rigidbody hb = null, hc = null;
+                Rigidbody heldL = null, heldR = null;
                 try
                 {
                     var prr = rig.physicsRig;
-                    hb = prr.leftHand.m_CurrentAttachedGO?.GetComponentInParent<Rigidbody>();
-                    hc = prr.rightHand.m_CurrentAttachedGO?.GetComponentInParent<Rigidbody>();
+                    heldL = prr.leftHand.m_CurrentAttachedGO?.GetComponentInParent<Rigidbody>();
+                    heldR = prr.rightHand.m_CurrentAttachedGO?.GetComponentInParent<Rigidbody>();
                 }
                 catch { }
                 // Motion is judged relative to the player's own.
@@ -88,7 +88,7 @@ namespace FlatPlayer
                     var b = c.attachedRigidbody;
                     // A body with several colliders is only judged once per scan.
                     if (b == null || b.isKinematic || !_seen.Add(b.GetInstanceID())) continue;
-                    if (Flat.IsPlayer(c) || b == hb || b == hc) continue;  // the player's own rig
+                    if (Flat.IsPlayer(c) || b == heldL || b == heldR) continue;  // the player's own rig
                     if (b.velocity.sqrMagnitude < 4f * 4f) continue;       // not a fast-moving thing
                     Vector3 rv = b.velocity - plv;   // "is it heading for me" wants relative motion
                     float spd = rv.magnitude;

@@ -325,15 +325,15 @@ namespace FlatPlayer
                     try
                     {
                         // down needs the press as an event.
-                        bool r_down = K.Down('C') || K.Down(K.Ctrl) || GP.Pressed(GP.Down);
+                        bool down = K.Down('C') || K.Down(K.Ctrl) || GP.Pressed(GP.Down);
                         // AltDash comes first so it runs every frame and keeps its hold timers; &&
                         // binds tighter than ||, so only the pad press needs last frame's sprint.
-                        bool r_jump = AltDash(dt) || GP.Pressed(GP.B) && wasSprint;
+                        bool dash = AltDash(dt) || GP.Pressed(GP.B) && wasSprint;
                         Movement.Update(Rig, dt,
                             Quaternion.Euler(0, _yaw, 0) * new Vector3(move.x, 0, move.y),
                             Quaternion.Euler(0, _yaw, 0) * Vector3.forward,
-                            wasSprint, r_down,
-                            r_jump, K.Held(K.Space) || GP.Held(GP.A));
+                            wasSprint, down,
+                            dash, K.Held(K.Space) || GP.Held(GP.A));
                         AntiFling.Update(Rig, dt);
                         // Plant the feet while there is no movement input.
                         bool resist = move.sqrMagnitude < 0.01f && !K.Held(K.Space) &&
@@ -351,13 +351,13 @@ namespace FlatPlayer
                 R.Trigger = Wheel.Open ? 0f : Mathf.Max(K.Lmb ? 1f : 0f, GP.RT);
                 if (Vehicles.Seated)
                 {
-                    float stk = Mathf.Clamp(move.y + GP.RT - GP.LT + GP.DPad.y, -1f, 1f);
-                    float str = Mathf.Clamp((K.Held('D') ? 1 : 0) - (K.Held('A') ? 1 : 0) + GP.LStick.x + GP.DPad.x, -1f, 1f);
+                    float throttle = Mathf.Clamp(move.y + GP.RT - GP.LT + GP.DPad.y, -1f, 1f);
+                    float steer = Mathf.Clamp((K.Held('D') ? 1 : 0) - (K.Held('A') ? 1 : 0) + GP.LStick.x + GP.DPad.x, -1f, 1f);
                     L.Stick = Vector2.zero; // don't walk the rig around in the seat
                     L.StickClick = false; R.A = false; R.Trigger = 0f;
-                    R.Stick = new Vector2(0f, Vehicles.Driving ? stk : 0f);
+                    R.Stick = new Vector2(0f, Vehicles.Driving ? throttle : 0f);
                     _crouchPush = 0f; _pushedTurn = false; _padSprint = false;
-                    Vehicles.Drive(str, dt);
+                    Vehicles.Drive(steer, dt);
                 }
 
             }
@@ -413,10 +413,10 @@ namespace FlatPlayer
             // When HandPose returns true both hands take its pose and the normal hand logic is
             // skipped this frame.
             if (Goku.HandPose(eye, lookW, physR != null && !physR.HasAttachedObject(),
-                out var kr, out var kq, out var kl, out var klq))
+                out var rPos, out var rRot, out var lPos, out var lRot))
             {
-                SetHand(Devices.Right, physR, root, kr, kq, dt, false, 0);
-                SetHand(Devices.Left, Rig.physicsRig?.leftHand, root, kl, klq, dt, false, 0);
+                SetHand(Devices.Right, physR, root, rPos, rRot, dt, false, 0);
+                SetHand(Devices.Left, Rig.physicsRig?.leftHand, root, lPos, lRot, dt, false, 0);
                 Devices.Right.Grip = Devices.Left.Grip = Goku.Punching ? 0.4f : 0f;
                 return;
             }

@@ -194,15 +194,15 @@ namespace FlatPlayer
             }
 
             // The top of the sight post, from the triangles themselves; NaN when there is none.
-            float rear = FrontPost(root, fp, length);
+            float post = FrontPost(root, fp, length);
             if (Prefs.Debug.Value)
-                Log.Msg($"[FlatPlayer]   {gun.name} raw: post {(float.IsNaN(rear) ? -99f : rear * 100f):0.0} cm, top {highest * 100f:0.0} cm, front sight {(front == float.MinValue ? -99f : front * 100f):0.0} cm, length {length:0.00}");
+                Log.Msg($"[FlatPlayer]   {gun.name} raw: post {(float.IsNaN(post) ? -99f : post * 100f):0.0} cm, top {highest * 100f:0.0} cm, front sight {(front == float.MinValue ? -99f : front * 100f):0.0} cm, length {length:0.00}");
 
             // For example, take length 0.9 m, highest 8 cm and front 3 cm. The 5 cm gap exceeds
             // 3.5 cm, so sight is 5.5 cm. The result is then clamped to between 4 mm and 14 cm.
             float sight;
-            if (!float.IsNaN(rear) && rear > 0.004f && (front == float.MinValue || rear < front + 0.005f))
-                sight = rear - 0.001f;
+            if (!float.IsNaN(post) && post > 0.004f && (front == float.MinValue || post < front + 0.005f))
+                sight = post - 0.001f;
             else if (front == float.MinValue)
                 // No iron sights: an optic or rail on top.
                 sight = highest - 0.012f;

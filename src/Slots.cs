@@ -368,7 +368,7 @@ public static class Slots
         var holding = hand.HasAttachedObject()
             ? hand.m_CurrentAttachedGO?.GetComponentInParent<InteractableHost>() : null;
 
-        bool slot_full = slot._slottedWeapon != null;
+        bool slotFull = slot._slottedWeapon != null;
 
         try
         {
@@ -376,7 +376,7 @@ public static class Slots
             if (holding != null)
             {
                 // Put the held item away: into this slot if it's free, otherwise into the first free one.
-                var target = !slot_full ? slot : System.Array.Find(slots, s => s._slottedWeapon == null);
+                var target = !slotFull ? slot : System.Array.Find(slots, s => s._slottedWeapon == null);
                 if (Prefs.Debug.Value)
                 {
                     Log.Msg($"[FlatPlayer] holster {holding.name} -> {(target != null ? target.transform.parent?.name : "none")}");
@@ -395,11 +395,11 @@ public static class Slots
                 if (target != null) target.InsertInSlot(holding);
                 _slotScanT = 0f; UpdateSlotted(Flat.Rig, 0f); // keep this holster off your body from the first frame
                 AntiFling.Guard(2f);
-                if (!slot_full) return;               // you only put something away - done
+                if (!slotFull) return;               // you only put something away - done
                 // the slot was full - now take whatever's here
             }
 
-            if (slot_full)
+            if (slotFull)
             {
                 if (Prefs.Debug.Value)
                 {

@@ -17,7 +17,7 @@ namespace FlatPlayer
         /// call always runs.
         /// </summary>
         private static nint _done;
-        private static float _doneK = -1f, _doneV = -1f;
+        private static float _doneStrength = -1f, _doneSpeed = -1f;
         /// <summary>
         /// Keyed by the avatar's native pointer; the stored values are that avatar's untouched
         /// originals.
@@ -26,7 +26,7 @@ namespace FlatPlayer
 
         private struct Base
         {
-            public float U, L, G, S, A;
+            public float Upper, Lower, Grip, Speed, Agility;
         }
 
         public static float GokuStrength => Goku.Active ? (Goku.Form == Form.UltraInstinct ? 2f
@@ -47,7 +47,7 @@ namespace FlatPlayer
             float strength = Mathf.Min(Mathf.Clamp(Prefs.Strength.Value, 0.25f, 20f) * GokuStrength, 8f);
             float speed = GokuSpeed;
             // Approximately prevents recalibrating the joints every frame over float noise.
-            if (avatar.Pointer == _done && Mathf.Approximately(strength, _doneK) && Mathf.Approximately(speed, _doneV))
+            if (avatar.Pointer == _done && Mathf.Approximately(strength, _doneStrength) && Mathf.Approximately(speed, _doneSpeed))
                 return;
             try
             {
@@ -57,24 +57,24 @@ namespace FlatPlayer
                 {
                     orig = new Base
                     {
-                        U = avatar._strengthUpper,
-                        L = avatar._strengthLower,
-                        G = avatar._strengthGrip,
-                        S = avatar._speed,
-                        A = avatar._agility
+                        Upper = avatar._strengthUpper,
+                        Lower = avatar._strengthLower,
+                        Grip = avatar._strengthGrip,
+                        Speed = avatar._speed,
+                        Agility = avatar._agility
                     };
                     _base[avatar.Pointer] = orig;
                 }
-                avatar._strengthUpper = orig.U * strength;
-                avatar._strengthLower = orig.L * strength;
-                avatar._strengthGrip  = orig.G * strength;
-                avatar._speed         = orig.S * speed;
+                avatar._strengthUpper = orig.Upper * strength;
+                avatar._strengthLower = orig.Lower * strength;
+                avatar._strengthGrip  = orig.Grip * strength;
+                avatar._speed         = orig.Speed * speed;
                 // Agility is put back to its base and not scaled.
-                avatar._agility       = orig.A;
+                avatar._agility       = orig.Agility;
                 rig.physicsRig.CalibrateJoints(avatar);
-                _done  = avatar.Pointer;
-                _doneK = strength;
-                _doneV = speed;
+                _done = avatar.Pointer;
+                _doneStrength = strength;
+                _doneSpeed = speed;
                 Log.Msg($"[FlatPlayer] body: strength x{strength:0.#} (upper {avatar._strengthUpper:0.0} grip {avatar._strengthGrip:0.0}), speed x{speed:0.##} ({avatar._speed:0.00}), mass {avatar._massTotal:0.0} kg (arm {avatar._massArm:0.0}, chest {avatar._massChest:0.0}) avatar {avatar.name}");
             }
             catch (Exception e)
@@ -82,9 +82,9 @@ namespace FlatPlayer
                 Log.Once("strength", e);
                 // Even after a failure the same avatar and factors are not tried again until
                 // something changes.
-                _done  = avatar.Pointer;
-                _doneK = strength;
-                _doneV = speed;
+                _done = avatar.Pointer;
+                _doneStrength = strength;
+                _doneSpeed = speed;
             }
         }
     }
