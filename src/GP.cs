@@ -76,7 +76,7 @@ public static class GP
         DPad = new Vector2(((_now & Right) != 0 ? 1f : 0f) - ((_now & Left) != 0 ? 1f : 0f),
                            ((_now & Up) != 0 ? 1f : 0f) - ((_now & Down) != 0 ? 1f : 0f));
         // Clears the four d-pad bits after DPad is built, so DPad still sees them.
-        if (DriveMask) _now = (ushort)(_now & ~0b1111);
+        if (DriveMask) _now = (ushort)(_now & ~(Up | Down | Left | Right));
         // Raw copies are taken before the combo mask, so RawHeld still sees masked buttons.
         _rawNow = _now; RawRT = RT;
 
