@@ -3,7 +3,7 @@ using static Tests.Play;
 
 namespace Tests;
 
-/// <summary>The rules the hands jobs rest on.</summary>
+/// <summary>The rules the hands rest on.</summary>
 public class HandsRuleTests
 {
     const string TakePistol = "wait 10;mouse 221 333;wait 5;key tap F;wait 60;mouse -221 -333;wait 30;";

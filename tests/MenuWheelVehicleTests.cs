@@ -4,7 +4,7 @@ using static Tests.Play;
 
 namespace Tests;
 
-/// <summary>Jobs 15-17 and the rules they rest on.</summary>
+/// <summary>The game menu, the wheel and vehicles, and the rules they rest on.</summary>
 public class MenuWheelVehicleTests
 {
     // With the menu open, the Spawnables button sits 81 px left of and 90 px below the screen's centre.

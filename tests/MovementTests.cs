@@ -4,7 +4,7 @@ using static Tests.Play;
 
 namespace Tests;
 
-/// <summary>Job 18, the movement addon, played in the game stand-in.</summary>
+/// <summary>The movement addon, played in the game stand-in.</summary>
 public class MovementTests
 {
     const string SlideDash = "wait 10;key down LShift;key down W;wait 40;key tap C;wait 5;key up W;key up LShift;wait 30;" +

@@ -4,7 +4,7 @@ using static Tests.Play;
 
 namespace Tests;
 
-/// <summary>Jobs 21-23: presets (the Goku preset stays locked), pallet effects and lobby, debug tools.</summary>
+/// <summary>Presets (the Goku preset stays locked), pallet effects and lobby, debug tools.</summary>
 public class PresetsAndDebugTests
 {
     [Fact]

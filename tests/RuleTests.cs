@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Tests;
 
-/// <summary>Rules the jobs rest on, run against the mod's own classes in this process.</summary>
+/// <summary>Rules the mod's features rest on, run against the mod's own classes in this process.</summary>
 public class RuleTests
 {
     static RuleTests()

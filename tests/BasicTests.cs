@@ -3,8 +3,8 @@ using static Tests.Play;
 
 namespace Tests;
 
-/// <summary>Jobs 2-7, 20 and 24, played in the game stand-in.</summary>
-public class BasicJobTests
+/// <summary>No headset, fake devices, look, move, camera, overlays, the BoneMenu page and the pad, played in the game stand-in.</summary>
+public class BasicTests
 {
     [Fact]
     public void NoHeadsetNeeded_LoaderSkipped_PauseIgnored_GamePauseResumed()

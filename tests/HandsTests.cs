@@ -4,8 +4,8 @@ using static Tests.Play;
 
 namespace Tests;
 
-/// <summary>Jobs 8-14 and 19, played in the game stand-in.</summary>
-public class HandsJobTests
+/// <summary>Hands and guns, pick up and drop, reload, melee, holsters, the spawn gun and strength, played in the game stand-in.</summary>
+public class HandsTests
 {
     // From the start, the pistol on the table is 17.7 degrees right and 26.6 degrees down.
     const string TakePistol = "wait 10;mouse 221 333;wait 5;key tap F;wait 60;mouse -221 -333;wait 30;";
