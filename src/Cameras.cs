@@ -261,7 +261,6 @@ public static partial class Cameras
             _head.Clear();
             _ownHead.Clear();
             _headAvatar = av.Pointer;
-            _headFor = av;
             _headShown = true;
             Animator anim = av.GetComponent<Animator>();
             _headBone = anim != null ? anim.GetBoneTransform(HumanBodyBones.Head) : null;
@@ -279,7 +278,6 @@ public static partial class Cameras
                     _ownHead.Add(r);
             }
             MakeProxy(av);
-            _ownHeadAvatar = av.Pointer;
             Log.Msg($"[FlatPlayer] own head: {_head.Count} head renderers on {av.name}");
         }
         UpdateProxy();
