@@ -41,14 +41,15 @@ namespace FlatPlayer
             if (free)
             {
                 Vector3 to = pos - Eye;
-                // Hits come nearest first, so the first that counts is the one the hand stops at.
+                // RaycastAll gives its hits in no set order, so the nearest that counts is the one the hand stops at.
+                float near = float.MaxValue;
                 foreach (var h in Physics.RaycastAll(Eye, to.normalized, to.magnitude, ~0, QueryTriggerInteraction.Ignore))
+                    if (h.collider != null && !IsPlayer(h.collider) && !HeldNoCollide.Holds(h.collider) && h.distance < near) near = h.distance;
+                if (near < float.MaxValue)
                 {
-                    if (h.collider == null || IsPlayer(h.collider) || HeldNoCollide.Holds(h.collider)) continue;
-                    float d = Mathf.Max(0f, h.distance - 0.08f);
+                    float d = Mathf.Max(0f, near - 0.08f);
                     block = to.magnitude - d;
                     pos = Eye + to.normalized * d;
-                    break;
                 }
             }
 

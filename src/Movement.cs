@@ -66,13 +66,14 @@ public static class Movement
         Log.Msg($"[FlatPlayer] mantle onto {wall.collider.name} ({rise:0.00} m)");
     }
 
-    // The first hit that is not the player.
+    // The nearest hit that is not the player; RaycastAll gives its hits in no set order.
     private static bool Hit(Vector3 from, Vector3 dir, float dist, out RaycastHit hit)
     {
-        foreach (var h in Physics.RaycastAll(from, dir, dist, ~0, QueryTriggerInteraction.Ignore))
-            if (h.collider != null && !Flat.IsPlayer(h.collider)) { hit = h; return true; }
         hit = default;
-        return false;
+        bool any = false;
+        foreach (var h in Physics.RaycastAll(from, dir, dist, ~0, QueryTriggerInteraction.Ignore))
+            if (h.collider != null && !Flat.IsPlayer(h.collider) && (!any || h.distance < hit.distance)) { hit = h; any = true; }
+        return any;
     }
 }
 
